@@ -24,7 +24,8 @@ namespace TrayDock
         public const int InviteeDays = 3;   // 绑定邀请码时被邀请方获赠的天数
         private const int InviteCodeLen = 6;
         private static string _mcFmt;
-        public static string BaseUrl = DefaultBaseUrl;
+        // 环境变量 TRAYDOCK_MEMBER_URL 非空时代替默认地址（--member-url 再覆盖它）
+        public static string BaseUrl = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TRAYDOCK_MEMBER_URL")) ? DefaultBaseUrl : Environment.GetEnvironmentVariable("TRAYDOCK_MEMBER_URL");
         private static readonly object _lock = new object();
 
         // ---------------- 机器码 ----------------
