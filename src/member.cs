@@ -244,7 +244,7 @@ namespace TrayDock
                 Persist p = new Persist();
                 p.Mc = MachineCode;
                 p.Token = _token;
-                p.LastSync = Now();
+                p.LastSync = _lastSync = Now();
                 if (_info != null)
                 {
                     p.Uid = _info.Uid;

@@ -55,6 +55,7 @@ namespace TrayDock.Tests
             Assert.Equal(6, Member.Info.Code.Length);
             Assert.InRange(Member.Info.Exp, 1, Member.Now());
             Assert.Equal(0, Member.DaysLeft);
+            Assert.True(Member.IsLimited);                      // 第一次同步后就进入试用结束的限制
             Assert.Contains(Member.Info.Mid, File.ReadAllText(Member.StatePath));
         }
 
