@@ -1,4 +1,4 @@
-// 准星捕获：全屏半透明遮罩 + 十字光标，左键点中的顶层窗口即为结果；右键 / Esc 取消
+// 准星捕获：全屏遮罩 + 十字光标，左键点中的顶层窗口即为结果；右键 / Esc 取消
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -11,10 +11,14 @@ namespace TrayDock {
         public static IntPtr Ask(IWin32Window owner, IntPtr prev) {
             Point pt = Point.Empty;
             bool picked = false;
+            Rectangle vs = SystemInformation.VirtualScreen;
+            using (var shot = new Bitmap(vs.Width, vs.Height))
             using (var f = new Form()) {
+                // 遮罩铺的是当前屏幕的截图，看上去像透明的
+                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(vs.Location, Point.Empty, vs.Size);
                 f.FormBorderStyle = FormBorderStyle.None; f.ShowInTaskbar = false; f.TopMost = true;
-                f.StartPosition = FormStartPosition.Manual; f.Bounds = SystemInformation.VirtualScreen;
-                f.BackColor = Color.Black; f.Opacity = 0.15; f.Cursor = Cursors.Cross; f.KeyPreview = true;
+                f.StartPosition = FormStartPosition.Manual; f.Bounds = vs;
+                f.BackgroundImage = shot; f.Cursor = Cursors.Cross; f.KeyPreview = true;
                 f.MouseUp += delegate(object s, MouseEventArgs e) {
                     if (e.Button == MouseButtons.Left) { pt = Cursor.Position; picked = true; }
                     f.Close();

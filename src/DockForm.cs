@@ -920,7 +920,7 @@ namespace TrayDock {
             List<IntPtr> wins = FolderSupport.WindowHandlesOf(path);
             if (wins.Count > 0) {
                 bool anyVis = false;
-                for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i])) { anyVis = true; break; }
+                for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i]) && !WindowHider.IsHiddenWindow(wins[i])) { anyVis = true; break; }   // 只藏了任务栏图标的窗口也算藏着
                 if (anyVis) {
                     int found; int ok = WindowHider.HideHandles(wins, it.Mode, out found);
                     Diag.Write("folder: hide " + path + " n=" + ok + " found=" + found);
@@ -1095,7 +1095,7 @@ namespace TrayDock {
                 if (Visible) RefreshItem(it);
                 return;
             }
-            bool hidden = WindowHider.StateOf(it.Process) == 2;
+            bool hidden = WindowHider.StateOf(it.Process) == 2 || (mode == "taskbar" && WindowHider.IsHiddenProc(it.Process));   // 只隐藏任务栏图标时窗口仍可见
             int n = 0;
             int ok = hidden ? WindowHider.UnhideProc(it.Process) : WindowHider.HideProc(it.Process, mode, out n);
             // Zero changed: when hiding with windows found, it is a privilege problem; when hiding
@@ -1264,7 +1264,7 @@ namespace TrayDock {
             if (isFolder) {
                 List<IntPtr> wins = FolderSupport.WindowHandlesOf(it.Path);
                 bool anyVis = false;
-                for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i])) { anyVis = true; break; }
+                for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i]) && !WindowHider.IsHiddenWindow(wins[i])) { anyVis = true; break; }   // 只藏了任务栏图标的窗口也算藏着
                 if (wins.Count > 0) {
                     m.Items.Add(anyVis ? "隐藏这些窗口（" + wins.Count + " 个）" : "恢复显示", null, delegate { ToggleFolder(it); });
                     ToolStripMenuItem modeF = new ToolStripMenuItem("隐藏方式");

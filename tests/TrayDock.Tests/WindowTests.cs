@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TrayDock.Tests {
+    // 真实 X 窗口上的隐藏 / 恢复、状态判定与全局热键（user32 替身）
+    public class WindowTests {
+        static bool Wait(Func<bool> ok) { for (int i = 0; i < 60 && !ok(); i++) Thread.Sleep(100); return ok(); }
+
+        // 以独有的进程名跑一个 xmessage，返回进程
+        static Process Note(string name) {
+            string dir = Path.Combine(Path.GetTempPath(), "td-w-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            Store.OverrideDir = dir;
+            string exe = Path.Combine(dir, name);
+            File.Copy("/usr/bin/xmessage", exe);
+            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            var p = Process.Start(exe, "-title " + name + " hello");
+            Assert.True(Wait(() => Windows.AllOfPid(p.Id).Exists(w => Native.IsWindowVisible(w.Hwnd))));
+            return p;
+        }
+        static IntPtr Win(Process p) { return Windows.AllOfPid(p.Id).Find(w => w.Title != "").Hwnd; }
+        // X 服务器自己说的映射状态
+        static bool Mapped(IntPtr h) {
+            var x = Process.Start(new ProcessStartInfo("xwininfo", "-id " + h) { UseShellExecute = false, RedirectStandardOutput = true });
+            string o = x.StandardOutput.ReadToEnd(); x.WaitForExit();
+            return o.Contains("IsViewable");
+        }
+
+        [Theory]
+        [InlineData("hide")]
+        [InlineData("taskbar")]
+        public void HidePidAndUnhidePidChangeTheXWindowAndPutItBack(string mode) {
+            var p = Note("tdnote" + mode);
+            try {
+                IntPtr h = Win(p);
+                Native.SetWindowPos(h, IntPtr.Zero, 120, 90, 0, 0, Constants.SWP_NOSIZE | Constants.SWP_NOZORDER);
+                RECT before; Native.GetWindowRect(h, out before);
+                int found;
+                Assert.Equal(1, WindowHider.HidePid(p.Id, mode, out found));
+                Assert.Equal(mode == "taskbar", Mapped(h));
+                Assert.Equal(mode == "taskbar", (Native.GetExStyle(h) & 0x80) != 0);
+                Assert.Contains("\"Pid\":" + p.Id, File.ReadAllText(Path.Combine(Store.Dir, "hidden.json")));
+                Native.SetWindowPos(h, IntPtr.Zero, 400, 300, 0, 0, Constants.SWP_NOSIZE | Constants.SWP_NOZORDER | Constants.SWP_NOACTIVATE);
+
+                Assert.Equal(1, WindowHider.UnhidePid(p.Id));
+                Assert.True(Mapped(h));
+                Assert.Equal(0, Native.GetExStyle(h) & 0x80);
+                RECT after; Native.GetWindowRect(h, out after);
+                if (mode == "hide") Assert.Equal(before, after);             // 完全隐藏：回到隐藏前的位置
+                Assert.Equal("[]", File.ReadAllText(Path.Combine(Store.Dir, "hidden.json")));
+            } finally { p.Kill(); }
+        }
+
+        [Fact]
+        public void ProbeProcsTellsNoneShownAndHidden() {
+            const string name = "tdprobe";
+            var names = new List<string> { name };
+            Assert.Equal(0, WindowHider.ProbeProcs(names)[name]);
+            var p = Note(name);
+            try {
+                Assert.Equal(1, WindowHider.ProbeProcs(names)[name]);
+                Assert.Equal(1, WindowHider.HideProc(name, "hide"));
+                Assert.Equal(2, WindowHider.ProbeProcs(names)[name]);
+                WindowHider.RestoreAll();
+                Assert.Equal(1, WindowHider.ProbeProcs(names)[name]);
+            } finally { p.Kill(); }
+            Assert.True(Wait(() => WindowHider.ProbeProcs(names)[name] == 0));
+        }
+
+        class HotkeyForm : Form {
+            public readonly List<int> Got = new List<int>();
+            protected override void WndProc(ref Message m) {
+                if (m.Msg == Native.WM_HOTKEY) Got.Add(m.WParam.ToInt32());
+                base.WndProc(ref m);
+            }
+        }
+
+        [Fact]
+        public void RegisteredHotkeyPressedOnTheServerReachesTheForm() {
+            var hk = new HotkeyCfg(true, true, false, false, "F7");
+            using (var f = new HotkeyForm()) {
+                f.Show();
+                Assert.True(Native.RegisterHotKey(f.Handle, 41, hk.Modifiers, (uint)hk.KeyCode));
+                Assert.False(Native.RegisterHotKey(f.Handle, 42, hk.Modifiers, (uint)hk.KeyCode));   // 同一组合已被占用
+                try {
+                    Process.Start("xdotool", "key ctrl+alt+F7").WaitForExit();
+                    Assert.True(Wait(() => { Application.DoEvents(); return f.Got.Count > 0; }));
+                    Assert.Equal(new List<int> { 41 }, f.Got);
+                } finally { Native.UnregisterHotKey(f.Handle, 41); }
+            }
+        }
+    }
+}
