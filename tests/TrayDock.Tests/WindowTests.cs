@@ -82,13 +82,13 @@ namespace TrayDock.Tests {
 
         [Fact]
         public void RegisteredHotkeyPressedOnTheServerReachesTheForm() {
-            var hk = new HotkeyCfg(true, true, false, false, "F7");
+            var hk = new Config().Hotkey;                                          // 默认 Ctrl+Alt+Space
             using (var f = new HotkeyForm()) {
                 f.Show();
                 Assert.True(Native.RegisterHotKey(f.Handle, 41, hk.Modifiers, (uint)hk.KeyCode));
                 Assert.False(Native.RegisterHotKey(f.Handle, 42, hk.Modifiers, (uint)hk.KeyCode));   // 同一组合已被占用
                 try {
-                    Process.Start("xdotool", "key ctrl+alt+F7").WaitForExit();
+                    Process.Start("xdotool", "key ctrl+alt+space").WaitForExit();
                     Assert.True(Wait(() => { Application.DoEvents(); return f.Got.Count > 0; }));
                     Assert.Equal(new List<int> { 41 }, f.Got);
                 } finally { Native.UnregisterHotKey(f.Handle, 41); }
