@@ -20,7 +20,7 @@ namespace TrayDock {
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MaximizeBox = false; MinimizeBox = false;
-            ClientSize = new Size(480, askDir ? 330 : 270);
+            ClientSize = new Size(480, askDir ? 284 : 240);
             Font = new Font("Microsoft YaHei UI", 9.5f);
             BackColor = Color.FromArgb(245, 246, 250);
 
