@@ -72,6 +72,27 @@ namespace TrayDock.Tests {
             Assert.True(Wait(() => WindowHider.ProbeProcs(names)[name] == 0));
         }
 
+        [Fact]
+        public void TileClickInTaskbarModeHidesTheButtonAndTheNextClickBringsItBack() {
+            var p = Note("tdtask");
+            try {
+                Member.BaseUrl = "http://127.0.0.1:1/";                          // 面板的后台同步不出本机
+                var cfg = Config.CreateDefault(); cfg.UpdateCheck = false;
+                var it = new Item { Name = "n", Process = "tdtask", Mode = "taskbar" };
+                cfg.Categories[0].Items.Add(it);
+                Store.Save(cfg);
+                IntPtr h = Win(p);
+                using (var f = new DockForm()) {
+                    f.RunItem(it);
+                    Assert.True(Mapped(h));
+                    Assert.NotEqual(0, Native.GetExStyle(h) & 0x80);
+                    f.RunItem(it);
+                    Assert.True(Mapped(h));
+                    Assert.Equal(0, Native.GetExStyle(h) & 0x80);
+                }
+            } finally { WindowHider.RestoreAll(); p.Kill(); }
+        }
+
         class HotkeyForm : Form {
             public readonly List<int> Got = new List<int>();
             protected override void WndProc(ref Message m) {
