@@ -1087,6 +1087,7 @@ namespace TrayDock {
             // 按进程编号（PID）记录的项目：直接按 PID 切换；否则按进程名切换
             if (it.Pid > 0) {
                 int st = WindowHider.StateOfPid(it.Pid);
+                if (st == 1 && mode == "taskbar" && Windows.AllOfPid(it.Pid).Exists(w => WindowHider.IsHiddenWindow(w.Hwnd))) st = 2;   // 只隐藏任务栏图标时窗口仍可见
                 int n2 = 0;
                 int ok2 = (st == 2) ? WindowHider.UnhidePid(it.Pid) : WindowHider.HidePid(it.Pid, mode, out n2);
                 WindowHider.SaveState();

@@ -48,9 +48,9 @@ namespace TrayDock
             var pidHide = ArgInt(args, "--pidhide=");
             // Mode defaults to "hide" when --mode= is absent or empty; state is saved before
             // returning because this process exits at once.
-            if (pidHide > 0) { int fn; string mode = ArgStr(args, "--mode="); if (string.IsNullOrEmpty(mode)) mode = "hide"; int h = WindowHider.HidePid(pidHide, mode, out fn); Diag.Write("pidhide " + pidHide + " hidden=" + h + " found=" + fn); WindowHider.SaveState(); return; }
+            if (pidHide > 0) { WindowHider.LoadState(); int fn; string mode = ArgStr(args, "--mode="); if (string.IsNullOrEmpty(mode)) mode = "hide"; int h = WindowHider.HidePid(pidHide, mode, out fn); Diag.Write("pidhide " + pidHide + " hidden=" + h + " found=" + fn); WindowHider.SaveState(); return; }
             var pidShow = ArgInt(args, "--pidshow=");
-            if (pidShow > 0) { Diag.Write("pidshow " + pidShow + " restored=" + WindowHider.UnhidePid(pidShow)); WindowHider.SaveState(); return; }
+            if (pidShow > 0) { WindowHider.LoadState(); Diag.Write("pidshow " + pidShow + " restored=" + WindowHider.UnhidePid(pidShow)); WindowHider.SaveState(); return; }
             // Needs exactly four comma-separated integers, e.g. --movec=0,2,1,0 moves item 2 of
             // category 0 into category 1 with before=0; any other part count falls through to
             // normal startup.
