@@ -72,25 +72,63 @@ namespace TrayDock.Tests {
             Assert.True(Wait(() => WindowHider.ProbeProcs(names)[name] == 0));
         }
 
-        [Fact]
-        public void TileClickInTaskbarModeHidesTheButtonAndTheNextClickBringsItBack() {
+        // 面板里只放这一个项目，点两下：每次点完看 X 窗口
+        static void ClickTwice(Item it, Action afterFirst, Action afterSecond) {
+            Store.OverrideDir = Exe.NewDir(true);
+            Member.BaseUrl = "http://127.0.0.1:1/";                              // 面板的后台同步不出本机
+            var cfg = Config.CreateDefault(); cfg.UpdateCheck = false;
+            cfg.Categories[0].Items.Add(it);
+            Store.Save(cfg);
+            using (var f = new DockForm()) {
+                f.RunItem(it);
+                afterFirst();
+                f.RunItem(it);
+                afterSecond();
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TileClickInTaskbarModeHidesTheButtonAndTheNextClickBringsItBack(bool byPid) {
             var p = Note("tdtask");
             try {
-                Member.BaseUrl = "http://127.0.0.1:1/";                          // 面板的后台同步不出本机
-                var cfg = Config.CreateDefault(); cfg.UpdateCheck = false;
-                var it = new Item { Name = "n", Process = "tdtask", Mode = "taskbar" };
-                cfg.Categories[0].Items.Add(it);
-                Store.Save(cfg);
                 IntPtr h = Win(p);
-                using (var f = new DockForm()) {
-                    f.RunItem(it);
-                    Assert.True(Mapped(h));
-                    Assert.NotEqual(0, Native.GetExStyle(h) & 0x80);
-                    f.RunItem(it);
-                    Assert.True(Mapped(h));
-                    Assert.Equal(0, Native.GetExStyle(h) & 0x80);
-                }
+                ClickTwice(new Item { Name = "n", Process = "tdtask", Mode = "taskbar", Pid = byPid ? p.Id : 0 },
+                    () => { Assert.True(Mapped(h)); Assert.NotEqual(0, Native.GetExStyle(h) & 0x80); },
+                    () => { Assert.True(Mapped(h)); Assert.Equal(0, Native.GetExStyle(h) & 0x80); });
             } finally { WindowHider.RestoreAll(); p.Kill(); }
+        }
+
+        [Fact]
+        public void SiteTileHidesTheBrowserShowingItsAddressAndTheNextClickShowsIt() {
+            string chrome = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/bin/chrome.exe"));   // 浏览器替身
+            var p = Process.Start(chrome, "http://example.com/page");
+            try {
+                Assert.True(Wait(() => Windows.AllOfPid(p.Id).Count > 0));
+                IntPtr h = Win(p);
+                ClickTwice(new Item { Name = "s", Kind = "site", Path = "http://example.com/page", Process = "chrome", App = chrome },
+                    () => Assert.False(Mapped(h)),
+                    () => Assert.True(Mapped(h)));
+            } finally { WindowHider.RestoreAll(); foreach (var c in Process.GetProcessesByName("chrome")) c.Kill(); }
+        }
+
+        [Fact]
+        public void PidHideAndPidShowRunsKeepWhatEarlierRunsHid() {
+            var a = Note("tdpida"); var b = Note("tdpidb");
+            string dir = Exe.NewDir(true), state = Path.Combine(dir, "data", "hidden.json");
+            try {
+                Exe.Run(dir, "--pidhide=" + a.Id + " --mode=taskbar");
+                Exe.Run(dir, "--pidhide=" + b.Id);
+                Assert.Contains("\"Pid\":" + a.Id, File.ReadAllText(state));
+                Exe.Run(dir, "--pidshow=" + b.Id);
+                Assert.True(Mapped(Win(b)));
+                Assert.Contains("\"Pid\":" + a.Id, File.ReadAllText(state));
+                Assert.DoesNotContain("\"Pid\":" + b.Id, File.ReadAllText(state));
+                Exe.Run(dir, "--pidshow=" + a.Id);
+                Assert.Contains("pidshow " + a.Id + " restored=1", Exe.Diag(dir));
+                Assert.Equal(0, Native.GetExStyle(Win(a)) & 0x80);
+            } finally { a.Kill(); b.Kill(); }
         }
 
         class HotkeyForm : Form {
