@@ -1,6 +1,6 @@
 #!/bin/sh
 # Runs a command with the stand-ins of stubs/ in place of what Windows provides:
-# user32 (LD_LIBRARY_PATH), kernel32 (LD_PRELOAD), UI Automation (MONO_PATH), explorer/regedit/wscript (PATH).
+# user32, advapi32 (LD_LIBRARY_PATH), kernel32 (LD_PRELOAD), UI Automation (MONO_PATH), explorer/regedit/chrome/wscript (PATH).
 here=$(cd "$(dirname "$0")" && pwd)
 export LD_LIBRARY_PATH="$here/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export LD_PRELOAD="$here/out/libkernel32.so"
