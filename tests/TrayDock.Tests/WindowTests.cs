@@ -11,12 +11,15 @@ namespace TrayDock.Tests {
     public class WindowTests {
         static bool Wait(Func<bool> ok) { for (int i = 0; i < 60 && !ok(); i++) Thread.Sleep(100); return ok(); }
 
-        // 以独有的进程名跑一个 xmessage，返回进程
-        static Process Note(string name) {
+        // 新的空数据目录
+        static string NewStore() {
             string dir = Path.Combine(Path.GetTempPath(), "td-w-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
-            Store.OverrideDir = dir;
-            string exe = Path.Combine(dir, name);
+            return Store.OverrideDir = dir;
+        }
+        // 以独有的进程名跑一个 xmessage，返回进程
+        static Process Note(string name) {
+            string exe = Path.Combine(NewStore(), name);
             File.Copy("/usr/bin/xmessage", exe);
             Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
             var p = Process.Start(exe, "-title " + name + " hello");
@@ -74,7 +77,6 @@ namespace TrayDock.Tests {
 
         // 面板里只放这一个项目，点两下：每次点完看 X 窗口
         static void ClickTwice(Item it, Action afterFirst, Action afterSecond) {
-            Store.OverrideDir = Exe.NewDir(true);
             Member.BaseUrl = "http://127.0.0.1:1/";                              // 面板的后台同步不出本机
             var cfg = Config.CreateDefault(); cfg.UpdateCheck = false;
             cfg.Categories[0].Items.Add(it);
@@ -103,6 +105,7 @@ namespace TrayDock.Tests {
         [Fact]
         public void SiteTileHidesTheBrowserShowingItsAddressAndTheNextClickShowsIt() {
             string chrome = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/bin/chrome.exe"));   // 浏览器替身
+            NewStore();
             var p = Process.Start(chrome, "http://example.com/page");
             try {
                 Assert.True(Wait(() => Windows.AllOfPid(p.Id).Count > 0));
