@@ -277,6 +277,7 @@ namespace TrayDock
             _ver = new Font("Microsoft YaHei UI", 10.5F, FontStyle.Bold);
             _body = new Font("Microsoft YaHei UI", 9.5F);
             _note = new Font("Microsoft YaHei UI", 8.5F);
+            Disposed += delegate { _h1.Dispose(); _ver.Dispose(); _body.Dispose(); _note.Dispose(); };   // 字体随窗口释放
 
             // The text box is added before the bottom bar on purpose. WinForms docks later-added
             // controls first, so the bar claims its 52 pixels at the bottom and the Fill control

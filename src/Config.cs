@@ -75,7 +75,7 @@ namespace TrayDock {
         public PanelCfg Panel = new PanelCfg();
         public OptionsCfg Options = new OptionsCfg();
         public bool UpdateCheck = true;
-        public string UpdateUrl = "http://203.0.113.10:8080/traydock/update/latest.json";
+        public string UpdateUrl = "https://203.0.113.10:8080/traydock/update/latest.json";
         public string SkippedVersion = "";
 
         public static Config CreateDefault() {

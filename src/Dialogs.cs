@@ -87,7 +87,7 @@ public class HotkeyForm : Form {
             bool c = (Control.ModifierKeys & Keys.Control) != 0;
             bool a = (Control.ModifierKeys & Keys.Alt) != 0;
             bool sh = (Control.ModifierKeys & Keys.Shift) != 0;
-            bool w = (Control.ModifierKeys & Keys.LWin) == Keys.LWin || (Control.ModifierKeys & Keys.RWin) == Keys.RWin;
+            bool w = Native.IsKeyDown((int)Keys.LWin) || Native.IsKeyDown((int)Keys.RWin);   // ModifierKeys 不含 Win 键
             // The key is suppressed before the modifier check, so a bare key such as "K" changes
             // nothing and leaves the previous _result and preview in place.
             e.SuppressKeyPress = true; e.Handled = true;

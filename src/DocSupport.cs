@@ -77,7 +77,7 @@ namespace TrayDock
         // ---------- 从窗口标题提取文件名 ----------
 
         private static readonly string[] Exts = new[] {
-            ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".pdf", ".txt",
+            ".docx", ".doc", ".xlsx", ".xls", ".pptx", ".ppt", ".pdf", ".txt",
             ".rtf", ".wps", ".et", ".dps", ".csv", ".md", ".log", ".ini",
             ".json", ".xml", ".html", ".htm", ".sql", ".psd", ".ai", ".cdr",
             ".dwg", ".wav", ".mp4" };
@@ -88,7 +88,7 @@ namespace TrayDock
             if (string.IsNullOrEmpty(title)) return "";
             // Extensions are tried in Exts order, and the first one found anywhere in the title
             // wins, even if a later entry appears further right; within one extension, LastIndexOf
-            // picks the rightmost hit.
+            // picks the rightmost hit. So ".docx" stands before ".doc", which it contains.
             for (int k = 0; k < Exts.Length; k++)
             {
                 int idx = title.LastIndexOf(Exts[k], StringComparison.OrdinalIgnoreCase);
@@ -188,8 +188,9 @@ namespace TrayDock
                 // The query asks only for the CommandLine of the single process with this id.
                 using (System.Management.ManagementObjectSearcher s = new System.Management.ManagementObjectSearcher(
                     "SELECT CommandLine FROM Win32_Process WHERE ProcessId=" + pid))
+                using (System.Management.ManagementObjectCollection all = s.Get())
                 {
-                    foreach (System.Management.ManagementObject o in s.Get())
+                    foreach (System.Management.ManagementObject o in all)
                     {
                         string cmd = Convert.ToString(o["CommandLine"]);
                         // Each result object is disposed as soon as its command line has been

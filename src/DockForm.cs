@@ -305,7 +305,8 @@ namespace TrayDock {
         /// <summary>
         /// Sizes come from the configuration in 96-DPI units, go through S(), and are capped to the
         /// primary working area minus S(40); at scale 1, a 900 px height on an 860 px working area
-        /// becomes 820. Opacity starts at 0 so nothing shows until ShowPanel.
+        /// becomes 820. Before the first show opacity starts at 0 so nothing shows until ShowPanel;
+        /// a reload while the panel is shown keeps its opacity.
         /// </summary>
         void ApplyConfig() {
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
@@ -314,7 +315,7 @@ namespace TrayDock {
             if (w > wa.Width - S(40)) w = wa.Width - S(40);
             Size = new Size(w, h);
             TopMost = _cfg.Panel.TopMost;
-            Opacity = 0;
+            if (!Visible) Opacity = 0;   // 重新载入时面板正显示着，不能变透明
             LayoutChildren();
             UpdateFooter();
         }
@@ -551,7 +552,7 @@ namespace TrayDock {
             List<System.Windows.Forms.Control> old = new List<System.Windows.Forms.Control>();
             foreach (Control c in _body.Controls) old.Add(c);
             _body.Controls.Clear();
-            for (int i = 0; i < old.Count; i++) old[i].Dispose();
+            for (int i = 0; i < old.Count; i++) { if (old[i] is MiniButton) old[i].Font.Dispose(); old[i].Dispose(); }   // 分类行小按钮的字体是每次重建新建的
         }
 
         // 鼠标一松开就停（改用定时器查鼠标键，绕开“松手消息被吞导致卡住”的问题）
@@ -644,8 +645,8 @@ namespace TrayDock {
         bool FindDropTarget(Point screen, out int catIdx, out int itemIdx) {
             catIdx = -1; itemIdx = -1;
             if (_body == null) return false;
-            // Converts to body client coordinates, the same space as tile Bounds and the band y
-            // values.
+            // Converts to body client coordinates, the same space as tile Bounds; the band y values
+            // were recorded at scroll 0, so they are compared with the scrolled-back y.
             Point pt = _body.PointToClient(screen);
             foreach (KeyValuePair<string, Tile> kv in _tiles) {
                 Tile t = kv.Value;
@@ -662,7 +663,7 @@ namespace TrayDock {
             }
             for (int bi = 0; bi < _catBands.Count; bi++) {
                 int[] b = _catBands[bi];
-                if (pt.Y >= b[1] && pt.Y <= b[2]) { catIdx = b[0]; itemIdx = _cfg.Categories[b[0]].Items.Count; return true; }
+                if (pt.Y - _body.AutoScrollPosition.Y >= b[1] && pt.Y - _body.AutoScrollPosition.Y <= b[2]) { catIdx = b[0]; itemIdx = _cfg.Categories[b[0]].Items.Count; return true; }
             }
             return false;
         }

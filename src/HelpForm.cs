@@ -47,6 +47,7 @@ namespace TrayDock {
             _h2 = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold);
             _body = new Font("Microsoft YaHei UI", 9.5f);
             _mono = new Font("Consolas", 9.5f);
+            Disposed += delegate { _h1.Dispose(); _h2.Dispose(); _body.Dispose(); _mono.Dispose(); };   // 字体随窗口释放
 
             // DetectUrls is off, so path-like text such as %APPDATA% is not turned into links.
             // TabStop is off, so Tab moves focus to the button rather than into the text.

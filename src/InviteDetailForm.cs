@@ -104,9 +104,9 @@ namespace TrayDock {
         void Reload() {
             string err;
             _data = Member.Detail(out err);
-            // On failure nothing else is touched, so the list stays empty and the claim button
-            // stays disabled.
-            if (_data == null) { _summary.Text = "读取失败：" + err; return; }
+            // On failure only the claim button is touched: it is disabled, because Claim needs the
+            // data; the list keeps whatever it showed.
+            if (_data == null) { _summary.Text = "读取失败：" + err; _btnClaim.Enabled = false; return; }
             _summary.Text = "已带来 " + _data.InviteCount + " 位有效邀请　·　今年已领 " +
                             Member.InfoBonusDays() + "/180 天";
             // When the data carries a service contact, it replaces the default label text.

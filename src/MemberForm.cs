@@ -1,12 +1,12 @@
 /*
  * Builds a fixed-size dark dialog that shows membership state and invite progress read from the
  * static Member class. It lets the user copy the member ID, machine code and invite code, bind an
- * inviter's code, build an invite link, and issue or apply a recovery code. Every action calls a
- * Member method directly, then passes the screen update to RunOnUi, which queues it on the UI
- * thread with BeginInvoke. RefreshView is the one place that rewrites status, codes and progress
- * from Member.Info, so most actions end by calling it and then writing the outcome into _msg. A
- * sync runs once when the form loads and again on each 刷新 click, and _busy keeps syncs from
- * overlapping.
+ * inviter's code, build an invite link, and issue or apply a recovery code. Every server action
+ * calls a Member method on a pool thread, then passes the screen update to RunOnUi, which queues
+ * it on the UI thread with BeginInvoke. RefreshView is the one place that rewrites status, codes
+ * and progress from Member.Info, so most actions end by calling it and then writing the outcome
+ * into _msg. A sync runs once when the form loads and again on each 刷新 click, and _busy keeps
+ * syncs from overlapping.
  */
 using System;
 using System.Drawing;
@@ -142,19 +142,22 @@ namespace TrayDock
             if (_busy) return;
             _busy = true;
             if (manual) _msg.Text = "正在连接服务器…";
-            string err;
-            // Member.Sync is called directly in this handler; only the view update afterwards goes
-            // through RunOnUi.
-            bool ok = Member.Sync(out err, 8000);
-            RunOnUi(new Action(() =>
+            // Member.Sync runs on a pool thread, so the dialog keeps painting; only the view update
+            // afterwards goes through RunOnUi.
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                _busy = false;
-                RefreshView();
-                // On failure the view still refreshes from whatever Member already holds, and err
-                // is shown next to the offline notice.
-                if (!ok) _msg.Text = "离线：现在用的是上次缓存的数据。\n（" + err + "）";
-                else if (manual) _msg.Text = "已是最新。";
-            }));
+                string err;
+                bool ok = Member.Sync(out err, 8000);
+                RunOnUi(new Action(() =>
+                {
+                    _busy = false;
+                    RefreshView();
+                    // On failure the view still refreshes from whatever Member already holds, and
+                    // err is shown next to the offline notice.
+                    if (!ok) _msg.Text = "离线：现在用的是上次缓存的数据。\n（" + err + "）";
+                    else if (manual) _msg.Text = "已是最新。";
+                }));
+            });
         }
 
         // 安全地在 UI 线程执行（线程池回调里禁止碰控件）
@@ -262,39 +265,46 @@ namespace TrayDock
             if (code.Length != 6) { _msg.Text = "邀请码是 6 位，请检查一下。"; return; }
             // The button is disabled while the bind runs so it cannot be pressed twice.
             _btnBind.Enabled = false; _msg.Text = "正在绑定…";
-            string err;
-            var r = Member.Bind(code, out err);
-            RunOnUi(new Action(() =>
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                // Re-enabling comes before RefreshView so that, after a successful bind,
-                // RefreshView locks the button again because InviterCode is now set.
-                _btnBind.Enabled = true;
-                RefreshView();
-                // A null result means failure, and err holds the reason.
-                if (r == null) _msg.Text = "绑定失败：" + err;
-                else
+                string err;
+                var r = Member.Bind(code, out err);
+                RunOnUi(new Action(() =>
                 {
-                    _msg.Text = "绑定成功，你的会员 +" + r.InviteeDays + " 天，到期 " + Member.ExpireText + "。";
-                    Toast.ShowMessage("邀请码绑定成功，会员 +" + r.InviteeDays + " 天");
-                }
-            }));
+                    // Re-enabling comes before RefreshView so that, after a successful bind,
+                    // RefreshView locks the button again because InviterCode is now set.
+                    _btnBind.Enabled = true;
+                    RefreshView();
+                    // A null result means failure, and err holds the reason.
+                    if (r == null) _msg.Text = "绑定失败：" + err;
+                    else
+                    {
+                        _msg.Text = "绑定成功，你的会员 +" + r.InviteeDays + " 天，到期 " + Member.ExpireText + "。";
+                        Toast.ShowMessage("邀请码绑定成功，会员 +" + r.InviteeDays + " 天");
+                    }
+                }));
+            });
         }
 
         void MakeRecovery()
         {
             _msg.Text = "正在生成恢复码…";
-            string err;
-            string code = Member.IssueRecovery(out err);
-            RunOnUi(new Action(() =>
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                // A null or empty code counts as failure; the recovery box keeps any earlier code.
-                if (string.IsNullOrEmpty(code)) _msg.Text = "生成失败：" + err;
-                else
+                string err;
+                string code = Member.IssueRecovery(out err);
+                RunOnUi(new Action(() =>
                 {
-                    _recovery.Text = code;
-                    _msg.Text = "恢复码已生成（内含会员 ID，点输入框可复制），7 天内有效、用一次就失效。";
-                }
-            }));
+                    // A null or empty code counts as failure; the recovery box keeps any earlier
+                    // code.
+                    if (string.IsNullOrEmpty(code)) _msg.Text = "生成失败：" + err;
+                    else
+                    {
+                        _recovery.Text = code;
+                        _msg.Text = "恢复码已生成（内含会员 ID，点输入框可复制），7 天内有效、用一次就失效。";
+                    }
+                }));
+            });
         }
 
         void UseRecovery()
@@ -303,18 +313,21 @@ namespace TrayDock
             // An empty or null answer from the prompt is treated as cancel and does nothing.
             if (string.IsNullOrEmpty(code)) return;
             _msg.Text = "正在恢复…";
-            string err;
-            // The pasted code is trimmed before it is sent, so stray spaces from copying do not
-            // matter.
-            bool ok = Member.ApplyRecovery(code.Trim(), out err);
-            RunOnUi(new Action(() =>
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                // RefreshView runs whether or not the recovery worked, so the view always matches
-                // what Member now holds.
-                RefreshView();
-                if (!ok) _msg.Text = "恢复失败：" + err;
-                else { _msg.Text = "恢复成功，会员到期 " + Member.ExpireText + "。"; Toast.ShowMessage("会员已恢复到这台电脑"); }
-            }));
+                string err;
+                // The pasted code is trimmed before it is sent, so stray spaces from copying do not
+                // matter.
+                bool ok = Member.ApplyRecovery(code.Trim(), out err);
+                RunOnUi(new Action(() =>
+                {
+                    // RefreshView runs whether or not the recovery worked, so the view always
+                    // matches what Member now holds.
+                    RefreshView();
+                    if (!ok) _msg.Text = "恢复失败：" + err;
+                    else { _msg.Text = "恢复成功，会员到期 " + Member.ExpireText + "。"; Toast.ShowMessage("会员已恢复到这台电脑"); }
+                }));
+            });
         }
 
         // 以静态方法方式打开

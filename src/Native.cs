@@ -41,6 +41,7 @@ namespace TrayDock {
             [DllImport("user32.dll")] public static extern bool ReleaseCapture();
             [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr h, int id, uint mods, uint vk);
             [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr h, int id);
+            [DllImport("user32.dll")] public static extern short GetKeyState(int vk);
             [DllImport("user32.dll")] public static extern IntPtr WindowFromPoint(POINTW pt);
             [DllImport("user32.dll")] public static extern IntPtr GetAncestor(IntPtr h, uint flags);
             [DllImport("advapi32.dll")] public static extern bool OpenProcessToken(IntPtr proc, uint access, out IntPtr token);
@@ -110,6 +111,7 @@ namespace TrayDock {
         public static bool ReleaseCapture() { return Try(() => U.ReleaseCapture()); }
         public static bool RegisterHotKey(IntPtr h, int id, uint mods, uint vk) { return Try(() => U.RegisterHotKey(h, id, mods, vk)); }
         public static bool UnregisterHotKey(IntPtr h, int id) { return Try(() => U.UnregisterHotKey(h, id)); }
+        public static bool IsKeyDown(int vk) { return Try(() => (U.GetKeyState(vk) & 0x8000) != 0); }
         public static IntPtr WindowFromPoint(POINTW pt) { return Try(() => U.WindowFromPoint(pt)); }
         public static IntPtr GetAncestor(IntPtr h, uint flags) { return Try(() => U.GetAncestor(h, flags)); }
 

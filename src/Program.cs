@@ -169,7 +169,7 @@ namespace TrayDock
             if (!string.IsNullOrEmpty(oldExe)) CleanupOldExe(oldExe);
 
             // 首次启动引导：开机启动 + 安装目录 + 欢迎
-            string setupDir = null;
+            string setupDir = ReadChosenDir();
             // ReadChosenDir fills setupDir from the marker file when one is present; otherwise the
             // welcome dialog asks for a folder, with InstallDir offered as the default.
             if (NeedsSetup(args))
@@ -410,9 +410,9 @@ namespace TrayDock
         /// <summary>把自己复制到安装目录并重启；复制成功则返回 true（调用方应 return）</summary>
         private static bool TryRelocateSelf(string[] args, string wantedDir)
         {
-            // This is called even when setup was skipped; wantedDir is then null and the target is
-            // InstallDir. Every exception gives false, so the program keeps running from its
-            // current place.
+            // This is called even when setup was skipped; wantedDir is then the marker's folder, or
+            // null with InstallDir as the target. Every exception gives false, so the program
+            // keeps running from its current place.
             try
             {
                 string cur = System.Windows.Forms.Application.ExecutablePath;

@@ -31,7 +31,7 @@ namespace TrayDock
             if (string.IsNullOrEmpty(proc)) return false;
             string p = proc.ToLowerInvariant();
             for (int i = 0; i < Browsers.Length; i++)
-                if (p.IndexOf(Browsers[i].ToLowerInvariant()) >= 0) return true;
+                if (p == Browsers[i].ToLowerInvariant()) return true;
             return false;
         }
 
@@ -177,9 +177,9 @@ namespace TrayDock
                     string u = ReadUrl(h);
                     if (string.IsNullOrEmpty(u)) return true;
                     string d = DomainOf(u);
-                    // Hosts are matched by substring, so a stored "example.com" also matches
-                    // "mail.example.com".
-                    if (d.IndexOf(host, StringComparison.OrdinalIgnoreCase) >= 0)
+                    // Hosts match whole or as a parent domain, so a stored "example.com" also matches
+                    // "mail.example.com" but not "notexample.com".
+                    if (d.Equals(host, StringComparison.OrdinalIgnoreCase) || d.EndsWith("." + host, StringComparison.OrdinalIgnoreCase))
                     {
                         found = true;
                         // Returning false stops EnumWindows at the first match.
@@ -276,6 +276,7 @@ namespace TrayDock
                 f.TopMost = true;
                 f.ClientSize = new Size(520, 168);
                 f.Font = new Font("Microsoft YaHei UI", 9f);
+                f.Disposed += delegate { f.Font.Dispose(); };
                 Label lb = new Label();
                 lb.Text = "没读到地址栏。请切到浏览器按 Ctrl+L 再 Ctrl+C，然后粘贴到这里：";
                 lb.SetBounds(14, 12, 492, 22);

@@ -45,7 +45,7 @@ namespace TrayDock {
             if (c.Panel == null) c.Panel = d.Panel;
             if (c.Options == null) c.Options = d.Options;
             // 旧版更新源自动迁移到现在的地址
-            if (c.UpdateUrl == null || c.UpdateUrl == "http://203.0.113.10:8080/update/latest.json") c.UpdateUrl = d.UpdateUrl;
+            if (c.UpdateUrl == null || c.UpdateUrl == "http://203.0.113.10:8080/update/latest.json" || c.UpdateUrl == "http://203.0.113.10:8080/traydock/update/latest.json") c.UpdateUrl = d.UpdateUrl;
             if (c.SkippedVersion == null) c.SkippedVersion = "";
             c.Categories.RemoveAll(x => x == null);
             foreach (var cat in c.Categories) {

@@ -12,7 +12,7 @@ namespace TrayDock
     // 检查/下载/应用自更新
     public static class UpdateSupport
     {
-        public const string FallbackUrl = "http://updates.example:8080/traydock/update/latest.json";
+        public const string FallbackUrl = "https://updates.example:8080/traydock/update/latest.json";
 
         // 纯版本号比较：remote 是否比 local 新。无效版本一律返回 false（不更新），绝不抛异常
         public static bool IsNewer(string remote, string local)
@@ -142,17 +142,17 @@ namespace TrayDock
                 partPath = System.IO.Path.Combine(updDir, "TrayDock.new.exe");
                 string err;
                 if (!Download(info.url, partPath, info.size, out err)) { error = err; return false; }
-                // 清单写了 sha256 就校验，没写则跳过
+                // 清单必须写 sha256，没写或不匹配都不替换
                 string actual = Sha256(partPath);
                 if (string.IsNullOrEmpty(info.sha256))
-                { Diag.Write("update: manifest 没写 sha256，跳过校验"); }
+                { error = "更新清单没写 sha256，无法校验"; try { File.Delete(partPath); } catch { } return false; }
                 else if (!string.Equals(actual, info.sha256.Trim().ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
                 { error = "文件校验失败（sha256 不匹配）"; try { File.Delete(partPath); } catch { } return false; }
                 string cur = System.Windows.Forms.Application.ExecutablePath;
                 string oldPath = cur + ".old";
                 if (File.Exists(oldPath)) { try { File.Delete(oldPath); } catch { } }
                 System.IO.File.Move(cur, oldPath);
-                System.IO.File.Move(partPath, cur);
+                try { System.IO.File.Move(partPath, cur); } catch { System.IO.File.Move(oldPath, cur); throw; }   // 换不上新版就把旧 exe 放回原处
                 Process.Start(cur, "--oldpid=" + Process.GetCurrentProcess().Id + " --old=\"" + oldPath + "\"");
                 Diag.Write("update: applied " + info.version + " -> " + cur);
                 return true;

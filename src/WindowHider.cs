@@ -254,9 +254,9 @@ namespace TrayDock {
         r.Full = full;
         uint rpid; Native.GetWindowThreadProcessId(h, out rpid);
         r.Pid = (int)rpid;
-        // A record without a process name gets "explorer" as its Proc, and the name-based lookups
-        // (UnhideProc, ReleaseProc, IsHiddenProc) later match it under that name.
-        if (string.IsNullOrEmpty(r.Proc)) r.Proc = "explorer";
+        // A record without a process name gets the name of the window's process as its Proc, and
+        // the name-based lookups (UnhideProc, ReleaseProc, IsHiddenProc) later match it under it.
+        if (string.IsNullOrEmpty(r.Proc)) r.Proc = Windows.ProcNameCached(r.Pid);
         RECT rc;
         if (Native.GetWindowRect(h, out rc)) { r.X = rc.Left; r.Y = rc.Top; r.W = rc.Right - rc.Left; r.Hh = rc.Bottom - rc.Top; }
         r.Title = Native.TitleOf(h);
@@ -785,7 +785,7 @@ namespace TrayDock {
     // PID 기반 감추기 — 프로세스의 모든 창을 핸들 목록으로 감춘다
     public static int HidePid(int pid, string mode, out int found) {
       // Passes every window of the PID to HideHandles, which saves the table. New records made
-      // this way get Proc "explorer", because HideHandles sets no other name.
+      // this way get the process's own name as Proc.
       found = 0;
       var wins = Windows.AllOfPid(pid);
       if (wins.Count == 0) return 0;

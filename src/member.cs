@@ -20,7 +20,7 @@ namespace TrayDock
     public static class Member
     {
         // 服务器地址
-        public const string DefaultBaseUrl = "http://203.0.113.10:8080/api/traydock";
+        public const string DefaultBaseUrl = "https://203.0.113.10:8080/api/traydock";
         public const int InviteeDays = 3;   // 绑定邀请码时被邀请方获赠的天数
         private const int InviteCodeLen = 6;
         private static string _mcFmt;
@@ -542,15 +542,8 @@ namespace TrayDock
                 BindResult r = new BindResult();
                 r.InviteeDays = I(d, "granted_invitee_days");
                 r.InviterInvites = I(d, "inviter_invites");
-                object g;
-                if (d.TryGetValue("inviter_granted", out g) && g is object[])
-                {
-                    foreach (object o in (object[])g)
-                    {
-                        Dictionary<string, object> m = o as Dictionary<string, object>;
-                        if (m != null) r.Grants.Add(S(m, "tier") + " +" + L(m, "days") + " 天");
-                    }
-                }
+                foreach (Dictionary<string, object> m in ObjList(d, "inviter_granted"))
+                    r.Grants.Add(S(m, "tier") + " +" + L(m, "days") + " 天");
                 return r;
             }
             catch (ApiException ex)
@@ -570,12 +563,16 @@ namespace TrayDock
                         body["token"] = _token;
                         body["code"] = code;
                         if (!string.IsNullOrEmpty(click)) body["click"] = click;
-                        Apply(Parse(Post("/bind", body, 8000)));
+                        Dictionary<string, object> d2 = Parse(Post("/bind", body, 8000));
+                        Apply(d2);
                         BindResult retry = new BindResult();
-                        retry.InviteeDays = Member.InviteeDays;
+                        retry.InviteeDays = I(d2, "granted_invitee_days");
+                        retry.InviterInvites = I(d2, "inviter_invites");
+                        foreach (Dictionary<string, object> m in ObjList(d2, "inviter_granted"))
+                            retry.Grants.Add(S(m, "tier") + " +" + L(m, "days") + " 天");
                         return retry;
                     }
-                    catch (ApiException ex2)
+                    catch (Exception ex2)
                     {
                         err = ex2.Message;
                         return null;

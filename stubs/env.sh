@@ -7,4 +7,6 @@ export LD_PRELOAD="$here/out/libkernel32.so"
 export MONO_PATH="$here/out"
 export PATH="$here/bin:$PATH"
 export MONO_IOMAP=all
+# Mono's X input method path loses key presses made with Super (the Windows key) held
+export MONO_WINFORMS_XIM_STYLE=disabled
 exec "$@"

@@ -13,6 +13,7 @@
  *   (data.l = hwnd, msg, wParam, lParam); a top-level is reached through its client child.
  *   SendMessage(WM_NCLBUTTONDOWN, HTCAPTION) moves the window with the pointer while button 1 is
  *   down, then posts WM_EXITSIZEMOVE.
+ * - GetKeyState reads the server's keyboard (XQueryKeymap); the Windows keys are Super_L/Super_R.
  * - RegisterHotKey grabs the key on the root on a connection of its own (fails when another
  *   client holds it); a listener thread posts WM_HOTKEY (wParam = id) to the window.
  */
@@ -529,13 +530,23 @@ static KeySym vk_keysym(unsigned vk) {
         { 0x6D, XK_KP_Subtract }, { 0x6E, XK_KP_Decimal }, { 0x6F, XK_KP_Divide }, { 0xBA, XK_semicolon },
         { 0xBB, XK_equal }, { 0xBC, XK_comma }, { 0xBD, XK_minus }, { 0xBE, XK_period }, { 0xBF, XK_slash },
         { 0xC0, XK_grave }, { 0xDB, XK_bracketleft }, { 0xDC, XK_backslash }, { 0xDD, XK_bracketright },
-        { 0xDE, XK_apostrophe } };
+        { 0xDE, XK_apostrophe }, { 0x5B, XK_Super_L }, { 0x5C, XK_Super_R } };
     if (vk >= 'A' && vk <= 'Z') return XK_a + (vk - 'A');
     if (vk >= '0' && vk <= '9') return XK_0 + (vk - '0');
     if (vk >= 0x60 && vk <= 0x69) return XK_KP_0 + (vk - 0x60);
     if (vk >= 0x70 && vk <= 0x87) return XK_F1 + (vk - 0x70);
     for (unsigned i = 0; i < sizeof t / sizeof t[0]; i++) if (t[i].vk == vk) return t[i].ks;
     return 0;
+}
+
+/* bit 15 set while the key is held down on the server's keyboard */
+short GetKeyState(int vk) {
+    char keys[32]; KeyCode kc = 0; short st = 0;
+    KeySym ks = vk_keysym((unsigned)vk);
+    if (!ks || !lock()) return 0;
+    if ((kc = XKeysymToKeycode(dpy, ks)) && XQueryKeymap(dpy, keys) && (keys[kc >> 3] & (1 << (kc & 7)))) st = (short)0x8000;
+    unlock();
+    return st;
 }
 
 static void *hotkey_listener(void *arg) {
@@ -563,6 +574,8 @@ BOOL RegisterHotKey(intptr_t h, int id, unsigned mods, unsigned vk) {
     unsigned xm = (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? Mod4Mask : 0);
     if (!ks || !W(h) || !lock()) return 0;
     if (!hkdpy && (hkdpy = XOpenDisplay(NULL)) && pthread_create(&th, NULL, hotkey_listener, NULL) == 0) pthread_detach(th);
+    for (int i = 0; i < nhk; i++)   /* a destroyed window's hotkeys are free again */
+        if (!IsWindow(hks[i].w)) { for (int v = 0; v < 4; v++) XUngrabKey(hkdpy, hks[i].kc, hks[i].xmods | ignored[v], DefaultRootWindow(hkdpy)); hks[i--] = hks[--nhk]; }
     if (hkdpy && nhk < 128 && (kc = XKeysymToKeycode(hkdpy, ks))) {
         int taken = 0;
         for (int i = 0; i < nhk; i++) if (hks[i].kc == kc && hks[i].xmods == xm) taken = 1;   /* ours already */

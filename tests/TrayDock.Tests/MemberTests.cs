@@ -89,6 +89,20 @@ namespace TrayDock.Tests
         }
 
         [Fact]
+        public void MemberDialogOpensWhileTheServerIsSlow()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();           // 收下连接，从不回答
+            string url = Member.BaseUrl;
+            Member.BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/api/traydock";
+            try
+            {
+                var sw = Stopwatch.StartNew();
+                using (var f = new MemberForm()) { f.Show(); Assert.InRange(sw.ElapsedMilliseconds, 0, 3000); }
+            }
+            finally { l.Stop(); Member.BaseUrl = url; }
+        }
+
+        [Fact]
         public void RecoveryCodeMovesTheAccountToAnotherMachineOnce()
         {
             string err;

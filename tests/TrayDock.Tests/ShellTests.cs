@@ -84,5 +84,25 @@ namespace TrayDock.Tests {
                 Assert.Contains(lines, l => l.StartsWith(step) && l.Contains("PASS"));
             Assert.DoesNotContain(lines, l => l.Contains("FAIL") || l.Contains("EXCEPTION"));
         }
+
+        [Fact]
+        public void AStartInTheChosenInstallFolderStaysThere() {
+            string dir = Exe.NewDir(false), cfg = TempDir(), home = TempDir();
+            Directory.CreateDirectory(Path.Combine(cfg, "TrayDock"));
+            File.WriteAllText(Path.Combine(cfg, "TrayDock", "install.txt"), dir);    // 安装时选的目录
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg);
+            Environment.SetEnvironmentVariable("TRAYDOCK_HOME", home);
+            try { Exe.Run(dir, "--mklnk \"" + Path.Combine(TempDir(), "t.lnk") + "\""); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); Environment.SetEnvironmentVariable("TRAYDOCK_HOME", null); }
+            Assert.Contains("mklnk ok=True", Exe.Diag(dir));
+            Assert.False(File.Exists(Path.Combine(home, "TrayDock.exe")));
+            Assert.Equal(dir, File.ReadAllText(Path.Combine(cfg, "TrayDock", "install.txt")).Trim('\uFEFF'));
+        }
+
+        [Fact]
+        public void DocNameFromTitleKeepsTheWholeExtension() {
+            Assert.Equal("Plan.docx", DocSupport.DocNameFromTitle("Plan.docx - Word"));
+            Assert.Equal("Plan.doc", DocSupport.DocNameFromTitle("C:\\a\\Plan.doc - Word"));
+        }
     }
 }

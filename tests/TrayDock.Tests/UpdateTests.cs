@@ -47,12 +47,14 @@ namespace TrayDock.Tests
             Assert.Contains("url", err);
         }
 
-        [Fact]
-        public void DownloadAndApplyRefusesAWrongSha256()
+        [Theory]
+        [InlineData("0000000000000000000000000000000000000000000000000000000000000000")]
+        [InlineData("")]                                                            // 清单没写 sha256
+        public void DownloadAndApplyRefusesAWrongOrMissingSha256(string sha256)
         {
             string err;
             UpdateSupport.UpdateInfo info = UpdateSupport.Fetch(_srv.Url + "/update/latest.json", out err);
-            info.sha256 = new string('0', 64);
+            info.sha256 = sha256;
             Assert.False(UpdateSupport.DownloadAndApply(info, out err));
             Assert.Contains("sha256", err);
             Assert.False(File.Exists(Path.Combine(Store.Dir, "update", "TrayDock.new.exe")));

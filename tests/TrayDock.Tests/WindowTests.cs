@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -48,6 +51,8 @@ namespace TrayDock.Tests {
                 Assert.Equal(mode == "taskbar", Mapped(h));
                 Assert.Equal(mode == "taskbar", (Native.GetExStyle(h) & 0x80) != 0);
                 Assert.Contains("\"Pid\":" + p.Id, File.ReadAllText(Path.Combine(Store.Dir, "hidden.json")));
+                Assert.True(WindowHider.IsHiddenProc("tdnote" + mode));               // 记录用的是它自己的进程名
+                Assert.False(WindowHider.IsHiddenProc("explorer"));
                 Native.SetWindowPos(h, IntPtr.Zero, 400, 300, 0, 0, Constants.SWP_NOSIZE | Constants.SWP_NOZORDER | Constants.SWP_NOACTIVATE);
 
                 Assert.Equal(1, WindowHider.UnhidePid(p.Id));
@@ -154,6 +159,57 @@ namespace TrayDock.Tests {
                     Assert.True(Wait(() => { Application.DoEvents(); return f.Got.Count > 0; }));
                     Assert.Equal(new List<int> { 41 }, f.Got);
                 } finally { Native.UnregisterHotKey(f.Handle, 41); }
+            }
+        }
+
+        [Fact]
+        public void HotkeyDialogRecordsTheWindowsKey() {
+            var t = new System.Windows.Forms.Timer { Interval = 800 };
+            t.Tick += (s, e) => {
+                t.Stop();
+                var b = Application.OpenForms[Application.OpenForms.Count - 1].Bounds;       // 键盘跟着鼠标（没有窗口管理器）
+                Process.Start("xdotool", "mousemove " + (b.X + b.Width / 2) + " " + (b.Y + 60) + " sleep 0.3 keydown super key k sleep 0.5 keyup super key Return");
+            };
+            t.Start();
+            HotkeyCfg hk = TrayDock.HotkeyForm.Ask(null, new Config().Hotkey);
+            Assert.Equal("Win+K", hk.ToString());
+        }
+
+        static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (Control y in All(x)) yield return y; } }
+
+        [Fact]
+        public void TileDroppedOnACategoryOfTheScrolledPanelLandsInIt() {
+            NewStore();
+            Member.BaseUrl = "http://127.0.0.1:1/";
+            var cfg = Config.CreateDefault(); cfg.UpdateCheck = false; cfg.Panel.ShowWelcome = false; cfg.Panel.Height = 300;
+            cfg.Categories.Add(new Category { Name = "第二类" });
+            for (int i = 0; i < 10; i++) cfg.Categories[i / 5].Items.Add(new Item { Name = "i" + i, Kind = "launch", Path = "/bin/true" });
+            Store.Save(cfg);
+            using (var f = new DockForm()) {
+                f.Show(); Application.DoEvents();
+                Tile t = All(f).OfType<Tile>().First(x => x.Item.Name == "i0");
+                var body = (ScrollableControl)t.Parent;
+                body.PerformLayout();                                              // Mono 先算出滚动条
+                body.AutoScrollPosition = new Point(0, 10000);                     // 滚到底
+                Tile last = All(body).OfType<Tile>().First(x => x.Item.Name == "i9");
+                Point drop = body.PointToScreen(new Point(last.Right + 20, last.Top + 10));   // 第二类最后一格右边的空处
+                f.TileDragMove(t, drop);
+                f.TileDragEnd(t, drop);
+            }
+            Assert.Equal("i0", Store.Load().Categories[1].Items.Last().Name);
+        }
+
+        [Fact]
+        public void ReloadingTheConfigKeepsTheShownPanelVisible() {
+            NewStore();
+            Member.BaseUrl = "http://127.0.0.1:1/";
+            var cfg = Config.CreateDefault(); cfg.UpdateCheck = false; cfg.Panel.ShowWelcome = false;
+            Store.Save(cfg);
+            using (var f = new DockForm()) {
+                f.Show(); Application.DoEvents();
+                Assert.True(Wait(() => { Application.DoEvents(); return f.Opacity > 0.9; }));
+                typeof(DockForm).GetMethod("ApplyConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);   // 「重新载入配置」的这一步
+                Assert.True(f.Opacity > 0.9);
             }
         }
     }
