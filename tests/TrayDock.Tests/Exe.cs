@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -24,9 +25,10 @@ namespace TrayDock.Tests {
             };
             using (var p = Process.Start(psi)) {
                 var err = p.StandardError.ReadToEndAsync();
-                string o = p.StandardOutput.ReadToEnd();
+                var o = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(ms)) { p.Kill(); throw new TimeoutException(args); }
-                return o + err.Result;
+                Task.WaitAll(new Task[] { o, err }, 3000);                        // 它起的新进程可能还拿着输出
+                return (o.IsCompleted ? o.Result : "") + (err.IsCompleted ? err.Result : "");
             }
         }
 

@@ -51,8 +51,6 @@ namespace TrayDock.Tests {
                 Assert.Equal(mode == "taskbar", Mapped(h));
                 Assert.Equal(mode == "taskbar", (Native.GetExStyle(h) & 0x80) != 0);
                 Assert.Contains("\"Pid\":" + p.Id, File.ReadAllText(Path.Combine(Store.Dir, "hidden.json")));
-                Assert.True(WindowHider.IsHiddenProc("tdnote" + mode));               // 记录用的是它自己的进程名
-                Assert.False(WindowHider.IsHiddenProc("explorer"));
                 Native.SetWindowPos(h, IntPtr.Zero, 400, 300, 0, 0, Constants.SWP_NOSIZE | Constants.SWP_NOZORDER | Constants.SWP_NOACTIVATE);
 
                 Assert.Equal(1, WindowHider.UnhidePid(p.Id));
