@@ -661,9 +661,10 @@ namespace TrayDock {
                     }
                 }
             }
+            int y = pt.Y - _body.AutoScrollPosition.Y;
             for (int bi = 0; bi < _catBands.Count; bi++) {
                 int[] b = _catBands[bi];
-                if (pt.Y - _body.AutoScrollPosition.Y >= b[1] && pt.Y - _body.AutoScrollPosition.Y <= b[2]) { catIdx = b[0]; itemIdx = _cfg.Categories[b[0]].Items.Count; return true; }
+                if (y >= b[1] && y <= b[2]) { catIdx = b[0]; itemIdx = _cfg.Categories[b[0]].Items.Count; return true; }
             }
             return false;
         }
