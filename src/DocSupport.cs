@@ -157,11 +157,11 @@ namespace TrayDock
             int pid = 0;
             try
             {
-                uint dummyPid;
+                uint windowPid;
                 // The window's owning process id feeds the WMI query; a failure leaves pid at zero
                 // and the command-line step is skipped.
-                Native.GetWindowThreadProcessId(hwnd, out dummyPid);
-                pid = (int)dummyPid;
+                Native.GetWindowThreadProcessId(hwnd, out windowPid);
+                pid = (int)windowPid;
             }
             catch { }
             if (pid > 0)

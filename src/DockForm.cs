@@ -1018,16 +1018,16 @@ namespace TrayDock {
             if (docWins.Count > 0) {
                 bool anyVis = false;
                 for (int i = 0; i < docWins.Count; i++) if (Native.IsWindowVisible(docWins[i])) { anyVis = true; break; }
-                bool rived = false;
+                bool docFound = false;
                 // 先让打开文档的应用自己切换可见性；不行再逐窗口隐藏/恢复
-                if (DocSupport.SetDocumentVisible(p, !anyVis, out rived)) {
+                if (DocSupport.SetDocumentVisible(p, !anyVis, out docFound)) {
                     // On the show path the handles are also restored, because WindowHider may have
                     // hidden them in a way the application cannot undo by itself.
                     if (!anyVis) WindowHider.RestoreHandles(docWins);   // 显示时也把可能藏着的窗口还原
                     Diag.Write("doc: com visible=" + (!anyVis) + " " + it.Name);
                     RefreshItem(it); Toast.ShowMessage((anyVis ? "已隐藏：" : "已恢复显示：") + it.Name); return;
                 }
-                if (rived) Diag.Write("doc: com found but set failed " + it.Name);
+                if (docFound) Diag.Write("doc: com found but set failed " + it.Name);
                 if (anyVis) {
                     // Fallback path: hide or restore the handles directly and save hidden state,
                     // so the windows can be restored later.
@@ -1197,17 +1197,17 @@ namespace TrayDock {
                 if (!string.IsNullOrEmpty(it.Process)) {
                     // The label is chosen when the menu is built; the action itself re-reads the
                     // state when clicked through ToggleWindowItem.
-                    bool hid2 = WindowHider.IsHiddenProc(it.Process);
-                    m.Items.Add(hid2 ? "恢复显示（整个浏览器窗口）" : "隐藏（整个浏览器窗口）", null, delegate { ToggleWindowItem(it, it.Mode); });
-                    ToolStripMenuItem modeM2 = new ToolStripMenuItem("隐藏方式");
-                    ToolStripMenuItem c1_2 = new ToolStripMenuItem(Mark(it.Mode != "taskbar") + "连窗口一起隐藏");
-                    ToolStripMenuItem c2_2 = new ToolStripMenuItem(Mark(it.Mode == "taskbar") + "只隐藏任务栏图标");
+                    bool hid = WindowHider.IsHiddenProc(it.Process);
+                    m.Items.Add(hid ? "恢复显示（整个浏览器窗口）" : "隐藏（整个浏览器窗口）", null, delegate { ToggleWindowItem(it, it.Mode); });
+                    ToolStripMenuItem mode = new ToolStripMenuItem("隐藏方式");
+                    ToolStripMenuItem c1 = new ToolStripMenuItem(Mark(it.Mode != "taskbar") + "连窗口一起隐藏");
+                    ToolStripMenuItem c2 = new ToolStripMenuItem(Mark(it.Mode == "taskbar") + "只隐藏任务栏图标");
                     // Changing the mode only saves and rebuilds; windows already hidden keep the
                     // way they were hidden until the next toggle.
-                    c1_2.Click += delegate { it.Mode = "hide"; AfterChange(); };
-                    c2_2.Click += delegate { it.Mode = "taskbar"; AfterChange(); };
-                    modeM2.DropDownItems.Add(c1_2); modeM2.DropDownItems.Add(c2_2);
-                    m.Items.Add(modeM2);
+                    c1.Click += delegate { it.Mode = "hide"; AfterChange(); };
+                    c2.Click += delegate { it.Mode = "taskbar"; AfterChange(); };
+                    mode.DropDownItems.Add(c1); mode.DropDownItems.Add(c2);
+                    m.Items.Add(mode);
                     m.Items.Add(new ToolStripSeparator());
                 }
                 m.Items.Add("用浏览器打开这个网址", null, delegate { OpenUrl(it); });
@@ -1253,13 +1253,13 @@ namespace TrayDock {
                 }
                 if (File.Exists(it.Path)) { string p = it.Path; m.Items.Add("在文件夹中显示", null, delegate { try { Process.Start("explorer.exe", "/select,\"" + p + "\""); } catch { } }); }
                 m.Items.Add("重命名…", null, delegate { Rename(it); });
-                ToolStripMenuItem move7 = new ToolStripMenuItem("移动到");
+                ToolStripMenuItem move = new ToolStripMenuItem("移动到");
                 for (int i = 0; i < _cfg.Categories.Count; i++) {
                     Category ct = _cfg.Categories[i];
                     if (ContainsItem(ct, it)) continue;
-                    Category cap = ct; move7.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, cap); });
+                    Category cap = ct; move.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, cap); });
                 }
-                if (move7.DropDownItems.Count > 0) m.Items.Add(move7);
+                if (move.DropDownItems.Count > 0) m.Items.Add(move);
                 m.Items.Add("删除", null, delegate { DeleteItem(it); });
                 ShowMenu(m, anchor, new Point(0, anchor.Height - S(6)));
                 return;
@@ -1504,10 +1504,10 @@ namespace TrayDock {
             edgeM.DropDownItems.Add(eRight); edgeM.DropDownItems.Add(eLeft);
             m.Items.Add(edgeM);
             bool auto = AutoStart.IsOn();
-            ToolStripMenuItem auto2 = new ToolStripMenuItem(Mark(auto) + "开机自动启动");
-            auto2.Checked = auto;
-            auto2.Click += delegate { AutoStart.Set(!AutoStart.IsOn()); Toast.ShowMessage(AutoStart.IsOn() ? "已开启：开机自动启动" : "已关闭：开机自动启动"); };
-            m.Items.Add(auto2);
+            ToolStripMenuItem autoStart = new ToolStripMenuItem(Mark(auto) + "开机自动启动");
+            autoStart.Checked = auto;
+            autoStart.Click += delegate { AutoStart.Set(!AutoStart.IsOn()); Toast.ShowMessage(AutoStart.IsOn() ? "已开启：开机自动启动" : "已关闭：开机自动启动"); };
+            m.Items.Add(autoStart);
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("使用说明 / 注意事项…", null, delegate { HelpForm.ShowHelp(this); });
             m.Items.Add(new ToolStripSeparator());
@@ -2203,9 +2203,9 @@ namespace TrayDock {
             }
             // 进程项统一隐藏；真正藏住的才记录下来
             int n = 0;
-            int failed;
-            if (procList.Count > 0) n += WindowHider.HideMany(procList, "hide", out failed);
-            if (taskbarList.Count > 0) n += WindowHider.HideMany(taskbarList, "taskbar", out failed);
+            int found;
+            if (procList.Count > 0) n += WindowHider.HideMany(procList, "hide", out found);
+            if (taskbarList.Count > 0) n += WindowHider.HideMany(taskbarList, "taskbar", out found);
             // PID items are hidden one PID at a time and never go into _keepHidden.
             for (int p = 0; p < pidItems.Count; p++) { int nf=0; n += WindowHider.HidePid(pidItems[p].Pid, pidItems[p].Mode, out nf); }
             foreach (KeyValuePair<string, string> kv in chosenMode) { if (WindowHider.IsHiddenProc(kv.Key)) _keepHidden[kv.Key] = kv.Value; }
@@ -2227,9 +2227,9 @@ namespace TrayDock {
         void FadeTick(object sender, EventArgs e) {
             double target = _fadingOut ? 0 : 0.97;
             double step = 0.16;
-            double diff = Opacity;
-            if (Math.Abs(target - diff) <= step) { Opacity = target; _fade.Stop(); if (_fadingOut) { Hide(); Opacity = 0; } }
-            else Opacity = diff + (target > diff ? step : -step);
+            double cur = Opacity;
+            if (Math.Abs(target - cur) <= step) { Opacity = target; _fade.Stop(); if (_fadingOut) { Hide(); Opacity = 0; } }
+            else Opacity = cur + (target > cur ? step : -step);
         }
 
         /// <summary>

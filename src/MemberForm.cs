@@ -47,7 +47,7 @@ namespace TrayDock
             Controls.Add(_expire);
 
             // Each Row call adds 36 to y: rows sit at 112, 148 and 184, leaving y at 220, so the
-            // progress label lands at 224 and y3 is 254 for everything below.
+            // progress label lands at 224 and lowerY is 254 for everything below.
             int y = 112;
             y = Row("会员 ID", out _mid, y, "复制会员ID");
             y = Row("机器码", out _mc, y, "复制机器码");
@@ -55,47 +55,47 @@ namespace TrayDock
             _progress = new Label { Text = "", ForeColor = Color.FromArgb(170, 178, 196), Bounds = new Rectangle(24, y + 4, 500, 22) };
             Controls.Add(_progress);
 
-            // Everything below the separator is placed relative to y3, so adding or removing a Row
+            // Everything below the separator is placed relative to lowerY, so adding or removing a Row
             // shifts the whole lower section, while the bottom buttons stay fixed at 510.
-            int y3 = y + 34;
-            var sep = new Label { BorderStyle = BorderStyle.Fixed3D, Bounds = new Rectangle(24, y3, 512, 2) };
+            int lowerY = y + 34;
+            var sep = new Label { BorderStyle = BorderStyle.Fixed3D, Bounds = new Rectangle(24, lowerY, 512, 2) };
             Controls.Add(sep);
 
             // 绑定邀请码
-            var lkLabel = new Label { Text = "好友填你的码：双方各 +3 天；你每 3 位再 +7 天：", ForeColor = Color.FromArgb(150, 158, 175), Bounds = new Rectangle(24, y3 + 12, 400, 20) };
-            Controls.Add(lkLabel);
+            var bindLabel = new Label { Text = "好友填你的码：双方各 +3 天；你每 3 位再 +7 天：", ForeColor = Color.FromArgb(150, 158, 175), Bounds = new Rectangle(24, lowerY + 12, 400, 20) };
+            Controls.Add(bindLabel);
             // MaxLength 6 and upper-casing match the exact 6-character check in BindInvite, which
             // also trims and upper-cases the text itself.
-            _code = new TextBox { Bounds = new Rectangle(24, y3 + 36, 180, 26), CharacterCasing = CharacterCasing.Upper, MaxLength = 6, BackColor = Color.FromArgb(40, 43, 52), ForeColor = Color.FromArgb(232, 236, 244), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 11f, FontStyle.Bold) };
+            _code = new TextBox { Bounds = new Rectangle(24, lowerY + 36, 180, 26), CharacterCasing = CharacterCasing.Upper, MaxLength = 6, BackColor = Color.FromArgb(40, 43, 52), ForeColor = Color.FromArgb(232, 236, 244), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 11f, FontStyle.Bold) };
             Controls.Add(_code);
-            _btnBind = new Button { Text = "绑定邀请码", Bounds = new Rectangle(212, y3 + 35, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
+            _btnBind = new Button { Text = "绑定邀请码", Bounds = new Rectangle(212, lowerY + 35, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
             _btnBind.Click += (s, e) => BindInvite();
             Controls.Add(_btnBind);
 
             // 换电脑：恢复码（8 位会员ID + 8 位密钥，7 天内一次性）
-            var rcLabel = new Label { Text = "换电脑：旧电脑「生成恢复码」（含会员 ID），\r\n新电脑「使用恢复码」，7 天内有效、只能用一次。", ForeColor = Color.FromArgb(150, 158, 175), Bounds = new Rectangle(24, y3 + 76, 500, 38) };
+            var rcLabel = new Label { Text = "换电脑：旧电脑「生成恢复码」（含会员 ID），\r\n新电脑「使用恢复码」，7 天内有效、只能用一次。", ForeColor = Color.FromArgb(150, 158, 175), Bounds = new Rectangle(24, lowerY + 76, 500, 38) };
             Controls.Add(rcLabel);
-            _btnRecovery = new Button { Text = "生成恢复码", Bounds = new Rectangle(24, y3 + 158, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
+            _btnRecovery = new Button { Text = "生成恢复码", Bounds = new Rectangle(24, lowerY + 158, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
             _btnRecovery.Click += (s, e) => MakeRecovery();
             Controls.Add(_btnRecovery);
-            _btnUseRecovery = new Button { Text = "使用恢复码", Bounds = new Rectangle(142, y3 + 158, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
+            _btnUseRecovery = new Button { Text = "使用恢复码", Bounds = new Rectangle(142, lowerY + 158, 110, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
             _btnUseRecovery.Click += (s, e) => UseRecovery();
             Controls.Add(_btnUseRecovery);
-            _recovery = new TextBox { Bounds = new Rectangle(262, y3 + 159, 274, 26), ReadOnly = true, BackColor = Color.FromArgb(34, 36, 44), ForeColor = Color.FromArgb(120, 220, 170), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 10f, FontStyle.Bold), Text = "" };
+            _recovery = new TextBox { Bounds = new Rectangle(262, lowerY + 159, 274, 26), ReadOnly = true, BackColor = Color.FromArgb(34, 36, 44), ForeColor = Color.FromArgb(120, 220, 170), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 10f, FontStyle.Bold), Text = "" };
             // Clicking the read-only box copies a generated code; an empty box copies nothing, and
             // clipboard exceptions are swallowed.
             _recovery.Click += (s, e) => { try { if (_recovery.Text.Length > 0) Clipboard.SetText(_recovery.Text); } catch { } };
             Controls.Add(_recovery);
 
             // 邀请链接
-            _link = new TextBox { Bounds = new Rectangle(152, y3 + 121, 384, 26), ReadOnly = true, BackColor = Color.FromArgb(34, 36, 44), ForeColor = Color.FromArgb(150, 200, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 9f), Text = "" };
+            _link = new TextBox { Bounds = new Rectangle(152, lowerY + 121, 384, 26), ReadOnly = true, BackColor = Color.FromArgb(34, 36, 44), ForeColor = Color.FromArgb(150, 200, 255), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 9f), Text = "" };
             _link.Click += (s, e) => { try { if (_link.Text.Length > 0) Clipboard.SetText(_link.Text); } catch { } };
             Controls.Add(_link);
-            var linkBtn = new Button { Text = "生成邀请链接", Bounds = new Rectangle(24, y3 + 120, 120, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
+            var linkBtn = new Button { Text = "生成邀请链接", Bounds = new Rectangle(24, lowerY + 120, 120, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(225, 230, 242) };
             linkBtn.Click += (s, e) => MakeInviteLink();
             Controls.Add(linkBtn);
 
-            _msg = new Label { Text = "", ForeColor = Color.FromArgb(230, 180, 120), Bounds = new Rectangle(24, y3 + 200, 512, 40) };
+            _msg = new Label { Text = "", ForeColor = Color.FromArgb(230, 180, 120), Bounds = new Rectangle(24, lowerY + 200, 512, 40) };
             Controls.Add(_msg);
 
             // 底部按钮
@@ -122,8 +122,8 @@ namespace TrayDock
         {
             // Lays out one labelled row: caption, read-only code box and copy button, all aligned
             // to the same y.
-            var L = new Label { Text = label, ForeColor = Color.FromArgb(140, 148, 165), Bounds = new Rectangle(24, y + 4, 60, 22) };
-            Controls.Add(L);
+            var caption = new Label { Text = label, ForeColor = Color.FromArgb(140, 148, 165), Bounds = new Rectangle(24, y + 4, 60, 22) };
+            Controls.Add(caption);
             var tb = new TextBox { Bounds = new Rectangle(90, y, 300, 26), ReadOnly = true, BackColor = Color.FromArgb(40, 43, 52), ForeColor = Color.FromArgb(232, 236, 244), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Consolas", 10.5f, FontStyle.Bold), Text = "" };
             Controls.Add(tb);
             var copyBtn = new Button { Text = copyText, Bounds = new Rectangle(400, y - 1, 136, 28), FlatStyle = FlatStyle.Flat, FlatAppearance = { BorderColor = Color.FromArgb(70, 76, 92) }, ForeColor = Color.FromArgb(210, 218, 236) };
@@ -200,8 +200,8 @@ namespace TrayDock
             {
                 // Converts Unix seconds to local time; for example Exp = 86400 becomes 1970-01-02
                 // 00:00 UTC before ToLocalTime.
-                var tz = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                var expLocal = tz.AddSeconds(info.Exp).ToLocalTime();
+                var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                var expLocal = epoch.AddSeconds(info.Exp).ToLocalTime();
                 _status.Text = "会员有效 · 还剩 " + Member.DaysLeft + " 天（" + expLocal.ToString("MM-dd HH:mm") + " 到期）";
                 _status.ForeColor = Color.FromArgb(120, 220, 170);
             }

@@ -63,20 +63,20 @@ namespace TrayDock
                     // int.Parse throws on non-numeric parts, and that exception reaches the outer
                     // catch, which logs FATAL and rethrows.
                     int fc = int.Parse(pp[0]), fi = int.Parse(pp[1]), tc = int.Parse(pp[2]), before = int.Parse(pp[3]);
-                    var cfg2 = Store.Load();
+                    var cfg = Store.Load();
                     // Short-circuiting means MoveItem runs only when the source category and item
                     // indices are below their counts; the config is saved only if the move reports
                     // success.
-                    bool ok = fc < cfg2.Categories.Count && fi < cfg2.Categories[fc].Items.Count &&
-                              cfg2.MoveItem(cfg2.Categories[fc].Items[fi], tc, before);
-                    if (ok) Store.Save(cfg2);
+                    bool ok = fc < cfg.Categories.Count && fi < cfg.Categories[fc].Items.Count &&
+                              cfg.MoveItem(cfg.Categories[fc].Items[fi], tc, before);
+                    if (ok) Store.Save(cfg);
                     Diag.Write("movec " + movec + " ok=" + ok);
                     // Writes every category's item names to the log, each followed by "|", so the
                     // result of the move can be checked.
-                    for (int cc = 0; cc < cfg2.Categories.Count; cc++)
+                    for (int cc = 0; cc < cfg.Categories.Count; cc++)
                     {
-                        string s = ""; for (int ii = 0; ii < cfg2.Categories[cc].Items.Count; ii++) s += cfg2.Categories[cc].Items[ii].Name + "|";
-                        Diag.Write("  cat" + cc + " " + cfg2.Categories[cc].Name + ": " + s);
+                        string s = ""; for (int ii = 0; ii < cfg.Categories[cc].Items.Count; ii++) s += cfg.Categories[cc].Items[ii].Name + "|";
+                        Diag.Write("  cat" + cc + " " + cfg.Categories[cc].Name + ": " + s);
                     }
                     return;
                 }
@@ -580,32 +580,32 @@ namespace TrayDock
                 Diag.Write("selftest: enumerated " + all.Count);
 
                 // 2. 启动测试窗口（注册表编辑器）
-                System.Diagnostics.Process notepad = null;
-                IntPtr nh = IntPtr.Zero;
-                try { notepad = System.Diagnostics.Process.Start("regedit.exe"); Diag.Write("selftest: regedit started pid=" + (notepad == null ? -1 : notepad.Id)); } catch (Exception ex2) { Diag.Write("selftest: start regedit failed " + ex2.Message); }
+                System.Diagnostics.Process regedit = null;
+                IntPtr target = IntPtr.Zero;
+                try { regedit = System.Diagnostics.Process.Start("regedit.exe"); Diag.Write("selftest: regedit started pid=" + (regedit == null ? -1 : regedit.Id)); } catch (Exception ex2) { Diag.Write("selftest: start regedit failed " + ex2.Message); }
                 // Polls up to 40 times, 150 ms apart (about 6 s), for the first visible regedit
                 // window; if none appears, only window-find=FAIL is written and the hide steps are
                 // skipped.
-                for (int i = 0; i < 40 && nh == IntPtr.Zero; i++)  // 发现轮询（最多 6s）
+                for (int i = 0; i < 40 && target == IntPtr.Zero; i++)  // 发现轮询（最多 6s）
                 {
                     System.Threading.Thread.Sleep(150);
                     var wins = Windows.AllOf("regedit");
                     foreach (var w in wins)
-                        if (Native.IsWindowVisible(w.Hwnd)) { nh = w.Hwnd; break; }
+                        if (Native.IsWindowVisible(w.Hwnd)) { target = w.Hwnd; break; }
                 }
-                Diag.Write("selftest: find done h=0x" + nh.ToInt64().ToString("X"));
-                if (nh == IntPtr.Zero)
+                Diag.Write("selftest: find done h=0x" + target.ToInt64().ToString("X"));
+                if (target == IntPtr.Zero)
                 {
                     sb.AppendLine("window-find=FAIL");
                 }
                 else
                 {
-                    int before = Native.GetExStyle(nh);
-                    sb.AppendLine("target hwnd=0x" + nh.ToInt64().ToString("X") + " exstyle0=0x" + before.ToString("X8"));
+                    int before = Native.GetExStyle(target);
+                    sb.AppendLine("target hwnd=0x" + target.ToInt64().ToString("X") + " exstyle0=0x" + before.ToString("X8"));
 
                     // 3. 仅隐藏 → 校验
                     int r1 = WindowHider.HideProc("regedit", "taskbar");
-                    int during = Native.GetExStyle(nh);
+                    int during = Native.GetExStyle(target);
                     // Taskbar mode passes when at least one window was changed and the
                     // WS_EX_TOOLWINDOW bit is now set on the target.
                     bool ok1 = r1 >= 1 && (during & Native.WS_EX_TOOLWINDOW) != 0;
@@ -615,7 +615,7 @@ namespace TrayDock
 
                     // 4. 恢复 → 校验
                     int r2 = WindowHider.UnhideProc("regedit");
-                    int after = Native.GetExStyle(nh);
+                    int after = Native.GetExStyle(target);
                     // Restore passes only when the extended style equals the value read before
                     // hiding, bit for bit.
                     bool ok2 = r2 >= 1 && after == before;
@@ -623,18 +623,18 @@ namespace TrayDock
 
                     // 5. 完全隐藏 → 不可见 → 恢复
                     int r3 = WindowHider.HideProc("regedit", "hide");
-                    bool ok3 = r3 >= 1 && !Native.IsWindowVisible(nh);
+                    bool ok3 = r3 >= 1 && !Native.IsWindowVisible(target);
                     sb.AppendLine("full-hide k=" + r3 + " -> " + (ok3 ? "PASS" : "FAIL"));
                     int r4 = WindowHider.UnhideProc("regedit");
                     // Waits 400 ms after unhiding before checking that the window is visible
                     // again.
                     System.Threading.Thread.Sleep(400);
-                    bool ok4 = r4 >= 1 && Native.IsWindowVisible(nh);
+                    bool ok4 = r4 >= 1 && Native.IsWindowVisible(target);
                     sb.AppendLine("full-hide-restore=" + (ok4 ? "PASS" : "FAIL"));
                 }
                 // The test window is killed whatever the results; a failure to kill is only
                 // logged.
-                if (notepad != null) { try { notepad.Kill(); } catch (Exception ex2) { Diag.Write("selftest: kill failed " + ex2.Message); } }
+                if (regedit != null) { try { regedit.Kill(); } catch (Exception ex2) { Diag.Write("selftest: kill failed " + ex2.Message); } }
 
                 // 6. 配置往返
                 var cfg = Config.CreateDefault();

@@ -313,9 +313,9 @@ namespace TrayDock {
       // invisible. Example: three windows, none visible, gives 2.
       var wins = Windows.AllOfPid(pid);
       if (wins.Count == 0) return 0;
-      int serving = 0;
-      for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i].Hwnd)) serving++;
-      if (serving <= 0) return 2;
+      int visible = 0;
+      for (int i = 0; i < wins.Count; i++) if (Native.IsWindowVisible(wins[i].Hwnd)) visible++;
+      if (visible <= 0) return 2;
       return 1;
     }
     public static int StateOf(string proc) {
@@ -684,10 +684,10 @@ namespace TrayDock {
       if (Native.IsIconic(best)) Native.ShowWindow(best, Constants.SW_RESTORE);
       Native.SetWindowPos(best, IntPtr.Zero, 0, 0, 0, 0, Constants.SWP_SHOWWINDOW | Constants.SWP_NOMOVE | Constants.SWP_NOSIZE | Constants.SWP_NOZORDER | Constants.SWP_NOACTIVATE);
       Native.SetForegroundWindow(best);
-      int g = Native.GetExStyle(best);
+      int ex = Native.GetExStyle(best);
       // Sets the tool-window bit and clears 0x00040000 without adding a record, so the window is
       // not tracked and Enforce does not maintain the change.
-      if ((g & 0x80) == 0) Native.SetExStyle(best, (g | 0x80) & ~0x00040000);
+      if ((ex & 0x80) == 0) Native.SetExStyle(best, (ex | 0x80) & ~0x00040000);
     }
     public static int RestoreHandles(List<IntPtr> handles) {
       // Tracked handles go through Restore. Untracked invisible ones are shown, and untracked ones
