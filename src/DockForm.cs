@@ -121,7 +121,7 @@ namespace TrayDock {
         /// Scales a 96-DPI length by _sc and rounds it; with _sc 1.25, S(14) = 17.5, which rounds
         /// to 18.
         /// </summary>
-        int S(int v) { return (int)Math.Round((double)(v * _sc)); }
+        int S(int v) { return (int)Math.Round(v * _sc); }
 
         /// <summary>
         /// Order matters here: the palette is applied before InitUi because each control copies
@@ -285,8 +285,7 @@ namespace TrayDock {
             _watchTick++;
             // 每 4 次（约 4.8 秒）把新出现的受管窗口也藏起来
             if (_watchTick % 4 == 0 && _cfg.Panel.AutoHideNew) {
-                int h = HideAllWindowItems();
-                if (h > 0) fixedCount += h;
+                fixedCount += HideAllWindowItems();
             }
             // 已记录的进程反复确认保持隐藏
             if (_watchTick % 4 == 0) {
@@ -569,7 +568,7 @@ namespace TrayDock {
             Tile t = _dragTile;
             if (t == null) { _dragTimer.Stop(); return; }
             Point pt = System.Windows.Forms.Cursor.Position;
-            if ((int)(System.Windows.Forms.Control.MouseButtons) == 0) {
+            if (System.Windows.Forms.Control.MouseButtons == MouseButtons.None) {
                 _dragTimer.Stop();
                 Diag.Write("drag tick end at " + pt);
                 TileDragEnd(t, pt);
@@ -634,8 +633,7 @@ namespace TrayDock {
             if (_dropBar == null) return;
             Category c = _cfg.Categories[ci];
             Tile before = null;
-            Tile beforeT;
-            if (ii >= 0 && ii < c.Items.Count && _tiles.TryGetValue(c.Items[ii].Id, out beforeT)) before = beforeT;
+            if (ii >= 0 && ii < c.Items.Count) _tiles.TryGetValue(c.Items[ii].Id, out before);
             if (before != null) { _dropBar.SetBounds(before.Left - S(3), before.Top, S(3), before.Height); _dropBar.Visible = true; _dropBar.BringToFront(); return; }
             Tile lastT = null;
             for (int i = c.Items.Count - 1; i >= 0; i--) { Tile tt; if (_tiles.TryGetValue(c.Items[i].Id, out tt)) { lastT = tt; break; } }
@@ -767,9 +765,9 @@ namespace TrayDock {
                 };
                 secCap.SetBounds(secRight - secBtn * 3 - S(4) - secCapW - S(4), y - S(4), secCapW, secCapW);
                 SetTip(secCap, "准星捕获：点一下后鼠标变准星，点要收的窗口（或任务栏按钮），捕获后自动隐藏");
-                // Each handler captures its own copy of the category object, so it acts on the
+                // Each handler captures the category object of its own row, so it acts on the
                 // category it was built for even after the configuration is reloaded.
-                Category capCap = cc; secCap.Click += delegate { BeginCapture(capCap); };
+                secCap.Click += delegate { BeginCapture(cc); };
                 _body.Controls.Add(secCap);
                 // ▲ 折叠（收成一行，省空间）
                 MiniButton secFold = new MiniButton { Font = new Font("Segoe UI Symbol", 10f * _sc), Text = "▲" };
@@ -778,20 +776,20 @@ namespace TrayDock {
                 secFold.Enabled = !cc.Collapsed;
                 secFold.SetBounds(secRight - secBtn * 3 - S(4), y + S(1), secBtn, secBtn);
                 SetTip(secFold, "折叠这个分类（只留标题）");
-                Category capFold = cc; secFold.Click += delegate { if (capFold.Collapsed) return; capFold.Collapsed = true; Store.Save(_cfg); RebuildContent(); };
+                secFold.Click += delegate { if (cc.Collapsed) return; cc.Collapsed = true; Store.Save(_cfg); RebuildContent(); };
                 _body.Controls.Add(secFold);
                 // ▼ 展开（恢复显示）
                 MiniButton secOpen = new MiniButton { Font = new Font("Segoe UI Symbol", 10f * _sc), Text = "▼" };
                 secOpen.Enabled = cc.Collapsed;
                 secOpen.SetBounds(secRight - secBtn * 2 - S(2), y + S(1), secBtn, secBtn);
                 SetTip(secOpen, "展开这个分类");
-                Category capOpen = cc; secOpen.Click += delegate { if (!capOpen.Collapsed) return; capOpen.Collapsed = false; Store.Save(_cfg); RebuildContent(); };
+                secOpen.Click += delegate { if (!cc.Collapsed) return; cc.Collapsed = false; Store.Save(_cfg); RebuildContent(); };
                 _body.Controls.Add(secOpen);
                 // ＋ 添加
                 MiniButton secAdd = new MiniButton { Font = new Font("Segoe UI Symbol", 12f * _sc), Text = "＋" };
                 secAdd.SetBounds(secRight - secBtn, y + S(1), secBtn, secBtn);
                 SetTip(secAdd, "往这个分类里添加…");
-                Category capAdd = cc; secAdd.Click += delegate { ShowCategoryMenu(capAdd); };
+                secAdd.Click += delegate { ShowCategoryMenu(cc); };
                 _body.Controls.Add(secAdd);
                 y += S(28);
 
@@ -1222,7 +1220,7 @@ namespace TrayDock {
                 for (int i = 0; i < _cfg.Categories.Count; i++) {
                     Category ct = _cfg.Categories[i];
                     if (ContainsItem(ct, it)) continue;
-                    Category cap = ct; move.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, cap); });
+                    move.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, ct); });
                 }
                 if (move.DropDownItems.Count > 0) m.Items.Add(move);
                 m.Items.Add("删除", null, delegate { DeleteItem(it); });
@@ -1257,7 +1255,7 @@ namespace TrayDock {
                 for (int i = 0; i < _cfg.Categories.Count; i++) {
                     Category ct = _cfg.Categories[i];
                     if (ContainsItem(ct, it)) continue;
-                    Category cap = ct; move.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, cap); });
+                    move.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, ct); });
                 }
                 if (move.DropDownItems.Count > 0) m.Items.Add(move);
                 m.Items.Add("删除", null, delegate { DeleteItem(it); });
@@ -1324,7 +1322,7 @@ namespace TrayDock {
             for (int i = 0; i < _cfg.Categories.Count; i++) {
                 Category ct = _cfg.Categories[i];
                 if (ContainsItem(ct, it)) continue;
-                Category cap = ct; move2.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, cap); });
+                move2.DropDownItems.Add(ct.Name, null, delegate { MoveTo(it, ct); });
             }
             if (move2.DropDownItems.Count > 0) m.Items.Add(move2);
             m.Items.Add("删除", null, delegate { DeleteItem(it); });
@@ -1627,11 +1625,10 @@ namespace TrayDock {
             if (!AllowAddItem(c0)) return;
             List<Item> picked = WindowPickerForm.Ask(this);
             if (picked == null || picked.Count == 0) return;
-            Category family = c0;
             int added = 0;
             for (int i = 0; i < picked.Count; i++) {
                 if (HasWindowItem(picked[i].Process)) continue;
-                family.Items.Add(picked[i]);
+                c0.Items.Add(picked[i]);
                 added++;
             }
             if (added == 0) { MessageBox.Show(this, "这些程序已经在列表里了。", "TrayDock"); return; }
@@ -2123,7 +2120,7 @@ namespace TrayDock {
                     if (!hide && openIfClosed) { try { if (it.Kind == "folder" && Directory.Exists(it.Path)) { Process.Start("explorer.exe", "\"" + it.Path + "\""); opened++; } else if (it.Kind == "doc" && File.Exists(it.Path)) { Process.Start(it.Path); opened++; } } catch { } }
                     continue;
                 }
-                if (hide) { int f2; int okk = WindowHider.HideHandles(wins, it.Mode, out f2); ok += okk; found += f2; } else ok += WindowHider.RestoreHandles(wins);
+                if (hide) { int f2; ok += WindowHider.HideHandles(wins, it.Mode, out f2); found += f2; } else ok += WindowHider.RestoreHandles(wins);
             }
             return ok;
         }
@@ -2282,7 +2279,7 @@ namespace TrayDock {
             } else if (m.Msg == 0x020A) {   // WM_MOUSEWHEEL：滚轮滚动分类列表
                 // The wheel delta sits in the high word of WParam; the cast to short keeps its
                 // sign, and a positive delta (wheel up) scrolls toward the top.
-                int delta = (short)((long)m.WParam.ToInt64() >> 16);
+                int delta = (short)(m.WParam.ToInt64() >> 16);
                 Point pt = _body.PointToClient(Cursor.Position);
                 if (_body.ClientRectangle.Contains(pt)) { ScrollBody(delta > 0 ? -S(60) : S(60)); return; }
             }

@@ -61,10 +61,9 @@ namespace TrayDock {
       try {
         var list = new List<HiddenRec>();
         foreach (var r in _recs.Values) {
-          var h = new HiddenRec { H = r.H.ToInt64(), Ex = r.Ex, Full = r.Full, Pid = r.Pid, Proc = r.Proc,
+          list.Add(new HiddenRec { H = r.H.ToInt64(), Ex = r.Ex, Full = r.Full, Pid = r.Pid, Proc = r.Proc,
             X = r.X, Y = r.Y, W = r.W, Hh = r.Hh, ShowCmd = r.ShowCmd,
-            PlX = r.PlX, PlY = r.PlY, PlW = r.PlW, PlH = r.PlH, Title = r.Title };
-          list.Add(h);
+            PlX = r.PlX, PlY = r.PlY, PlW = r.PlW, PlH = r.PlH, Title = r.Title });
         }
         Directory.CreateDirectory(Store.Dir);
         string json = new JavaScriptSerializer().Serialize(list);
@@ -412,8 +411,7 @@ namespace TrayDock {
         r.Pid = (int)rpid;
         r.Proc = proc;
         RECT rc;
-        bool rectOk = Native.GetWindowRect(h, out rc);
-        if (rectOk) { r.X = rc.Left; r.Y = rc.Top; r.W = rc.Right - rc.Left; r.Hh = rc.Bottom - rc.Top; }
+        if (Native.GetWindowRect(h, out rc)) { r.X = rc.Left; r.Y = rc.Top; r.W = rc.Right - rc.Left; r.Hh = rc.Bottom - rc.Top; }
         r.Title = Native.TitleOf(h);
         // WINDOWPLACEMENT(일반 위치/표시 상태) 저장 — 복원 시 원래 크기·상태로 되돌리기 위함
         WINDOWPLACEMENT pl = new WINDOWPLACEMENT();
@@ -799,8 +797,7 @@ namespace TrayDock {
       if (wins.Count == 0) return 0;
       var hs = new List<IntPtr>();
       for (int i = 0; i < wins.Count; i++) hs.Add(wins[i].Hwnd);
-      int n = RestoreHandles(hs);
-      return n;
+      return RestoreHandles(hs);
     }
     public static List<string> HiddenProcs() {
       // Lists distinct record names using case-sensitive List.Contains, so "Notepad" and "notepad"
