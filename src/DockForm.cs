@@ -373,7 +373,7 @@ namespace TrayDock {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("TrayDock 诊断信息");
             sb.AppendLine("================================================");
-            sb.AppendLine("程序版本 : v" + "1.50");
+            sb.AppendLine("程序版本 : v" + ChangelogForm.Current);
             sb.AppendLine("联系方式 : contact@mail.example");
             sb.AppendLine("软件著作 : 示例作者");
             sb.AppendLine("程序位置 : " + Application.ExecutablePath);
@@ -1371,7 +1371,7 @@ namespace TrayDock {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate {
                 string err;
                 UpdateSupport.UpdateInfo info = UpdateSupport.FetchAny(_cfg.UpdateUrl, out err);
-                bool newer = info != null && UpdateSupport.IsNewer(info.version, "1.50");
+                bool newer = info != null && UpdateSupport.IsNewer(info.version, ChangelogForm.Current);
                 // 手动检查时即使是“这个版本你点过跳过”也再问一次，否则点了会像没反应一样
                 if (newer && !interactive && string.Equals(info.version, _cfg.SkippedVersion, StringComparison.OrdinalIgnoreCase)) newer = false;
                 Diag.Write("update: check local=1.50 remote=" + (info == null ? "(none)" : info.version) + " newer=" + newer);

@@ -105,9 +105,9 @@ namespace TrayDock
                 string murl = ArgStr(args, "--manifest="); if (string.IsNullOrEmpty(murl)) murl = cfg.UpdateUrl;
                 string merr;
                 var m = UpdateSupport.FetchAny(murl, out merr);
-                // The remote version is compared against the fixed local string "1.50"; a failed
+                // The remote version is compared against the local ChangelogForm.Current; a failed
                 // fetch gives null, and newer stays false.
-                bool newer = m != null && UpdateSupport.IsNewer(m.version, "1.50");
+                bool newer = m != null && UpdateSupport.IsNewer(m.version, ChangelogForm.Current);
                 Diag.Write("checkupdate: local=1.50 remote=" + (m == null ? "(none)" : m.version) + " newer=" + newer + (merr.Length > 0 ? " err=" + merr : ""));
                 // An update is downloaded and applied only when --apply is also given; after a
                 // successful apply the process waits 600 ms before exiting.

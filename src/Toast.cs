@@ -23,7 +23,7 @@ public class Toast : Form {
     protected override CreateParams CreateParams {
         // Together with ShowWithoutActivation, these extended styles keep the notice from taking
         // focus and from showing up as a normal app window.
-        get { CreateParams cp = base.CreateParams; cp.ExStyle |= 0x08000000 /*WS_EX_NOACTIVATE*/ | 0x00000080 /*WS_EX_TOOLWINDOW*/; return cp; }
+        get { CreateParams cp = base.CreateParams; cp.ExStyle |= 0x08000000 /*WS_EX_NOACTIVATE*/ | Native.WS_EX_TOOLWINDOW; return cp; }
     }
     public static void ShowMessage(string text) { ShowMessage(text, 1600); }
     public static void ShowMessage(string text, int ms) {

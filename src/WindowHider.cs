@@ -127,7 +127,7 @@ namespace TrayDock {
         var h = wins[i].Hwnd;
         if (!Native.IsWindowVisible(h)) continue;
         anyVis = true;
-        if ((Native.GetExStyle(h) & 0x80) != 0) return true;
+        if ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0) return true;
       }
       if (wins.Count > 0) return !anyVis;
       return false;
@@ -181,7 +181,7 @@ namespace TrayDock {
         int ex = Native.GetExStyle(h);
         // In taskbar mode, a window that already has the tool-window bit has nothing to change, so
         // it is neither counted nor recorded.
-        if (!full && (ex & 0x80) != 0) return true;
+        if (!full && (ex & Native.WS_EX_TOOLWINDOW) != 0) return true;
         foundLocal++;
         var r = new Rec { H = h, Full = full };
         r.Ex = ex;
@@ -209,7 +209,7 @@ namespace TrayDock {
         // one write, then checks that 0x80 stuck. Example: ex 0x00040100 becomes 0x00040180, which
         // becomes 0x00000180 once the 0x00040000 bit is cleared.
         if (full) { Native.ShowWindow(h, Constants.SW_HIDE); ok = !Native.IsWindowVisible(h); }
-        else { Native.SetExStyleEx(h, (ex | 0x80) & ~0x00040000); ok = ((Native.GetExStyle(h) & 0x80) != 0); }
+        else { Native.SetExStyleEx(h, (ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000); ok = ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0); }
         if (!ok) { _recs.Remove(h); return true; }   // 숨기지 못한 창은 추적하지 않음
         n++;
         return true;
@@ -243,7 +243,7 @@ namespace TrayDock {
         int ex = had ? old.Ex : Native.GetExStyle(h);
         // Only untracked windows that already carry the tool-window bit are skipped in taskbar
         // mode.
-        if (!full && !had && (ex & 0x80) != 0) continue;
+        if (!full && !had && (ex & Native.WS_EX_TOOLWINDOW) != 0) continue;
         found++;
         // The old record object is reused, so its Proc survives, while the rectangle, placement,
         // title and mode are refreshed from the window's current values.
@@ -270,7 +270,7 @@ namespace TrayDock {
         _recs[h] = r;
         bool ok;
         if (full) { Native.ShowWindow(h, Constants.SW_HIDE); ok = !Native.IsWindowVisible(h); }
-        else { Native.SetExStyleEx(h, (ex | 0x80) & ~0x00040000); ok = ((Native.GetExStyle(h) & 0x80) != 0); }
+        else { Native.SetExStyleEx(h, (ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000); ok = ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0); }
         // A failure on a new window drops its record; a failure on a window that was already
         // tracked keeps the old record.
         if (!ok && !had) _recs.Remove(h);
@@ -360,7 +360,7 @@ namespace TrayDock {
         total.TryGetValue(nm, out c); total[nm] = c + 1;
         bool curVis = Native.IsWindowVisible(h);
         if (curVis) { int vv; visible.TryGetValue(nm, out vv); visible[nm] = vv + 1; }
-        if ((Native.GetExStyle(h) & 0x80) != 0) { int tt; tool.TryGetValue(nm, out tt); tool[nm] = tt + 1; }
+        if ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0) { int tt; tool.TryGetValue(nm, out tt); tool[nm] = tt + 1; }
         RECT rr;
         // A window is "big" only when GetWindowRect succeeds and the window is at least 200 wide
         // and 150 tall. Example: a 640x480 window counts; a 180x400 one does not.
@@ -403,7 +403,7 @@ namespace TrayDock {
         if (_recs.ContainsKey(h)) continue;
         if (!Native.IsWindowVisible(h)) continue;
         int ex = Native.GetExStyle(h);
-        if (!full && (ex & 0x80) != 0) continue;
+        if (!full && (ex & Native.WS_EX_TOOLWINDOW) != 0) continue;
         found++;
         var r = new Rec { H = h, Full = full };
         r.Ex = ex;
@@ -425,7 +425,7 @@ namespace TrayDock {
         _recs[h] = r;
         bool ok;
         if (full) { Native.ShowWindow(h, Constants.SW_HIDE); ok = !Native.IsWindowVisible(h); }
-        else { Native.SetExStyleEx(h, (ex | 0x80) & ~0x00040000); ok = ((Native.GetExStyle(h) & 0x80) != 0); }
+        else { Native.SetExStyleEx(h, (ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000); ok = ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0); }
         if (!ok) { _recs.Remove(h); continue; }      // 숨기지 못한 창은 추적하지 않음
         n++;
       }
@@ -437,8 +437,8 @@ namespace TrayDock {
       // Clears the tool-window bit. A visible window is then hidden and shown again after 50 ms,
       // keeping its minimized state, and SWP_FRAMECHANGED makes the changed style take effect.
       int ex = Native.GetExStyle(h);
-      if ((ex & 0x80) == 0) return;                          // 도구 창 플래그 없음 — 항목 있음
-      Native.SetExStyle(h, ex & ~0x80);                      // TOOLWINDOW 제거
+      if ((ex & Native.WS_EX_TOOLWINDOW) == 0) return;                          // 도구 창 플래그 없음 — 항목 있음
+      Native.SetExStyle(h, ex & ~Native.WS_EX_TOOLWINDOW);                      // TOOLWINDOW 제거
       if (Native.IsWindowVisible(h)) {
         bool wasMin = Native.IsIconic(h);
         Native.ShowWindow(h, Constants.SW_HIDE);             // 이미 보이는 창 → 내림(상태 변화)
@@ -466,10 +466,10 @@ namespace TrayDock {
           if (Native.IsWindowVisible(h)) { Native.ShowWindow(h, Constants.SW_HIDE); n++; }
         } else {
           // taskbar 모드(도구 창 속성): 가시 창이 TOOLWINDOW를 잃으면 다시 부여
-          if (Native.IsWindowVisible(h) && ((Native.GetExStyle(h) & 0x80) == 0)) {
+          if (Native.IsWindowVisible(h) && ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) == 0)) {
             // Rebuilds the style from the saved Ex rather than the current style, so other
             // extended bits the window gained since are also reset.
-            Native.SetExStyleEx(h, (r.Ex | 0x80) & ~0x00040000);
+            Native.SetExStyleEx(h, (r.Ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000);
             n++;
           }
         }
@@ -489,7 +489,7 @@ namespace TrayDock {
         var h = wins[i].Hwnd;
         if (!Native.IsWindowVisible(h)) continue;
         int ex = Native.GetExStyle(h);
-        if (!full && (ex & 0x80) != 0) continue;
+        if (!full && (ex & Native.WS_EX_TOOLWINDOW) != 0) continue;
         if (!_recs.ContainsKey(h)) {
           var r = new Rec { H = h, Full = full };
           r.Ex = ex;
@@ -517,8 +517,8 @@ namespace TrayDock {
           if (Native.IsWindowVisible(h)) { _recs.Remove(h); continue; }
           n++;
         } else {
-          Native.SetExStyleEx(h, (ex | 0x80) & ~0x00040000);
-          if ((Native.GetExStyle(h) & 0x80) != 0) { n++; continue; }  // 성공 — 감시 대상 유지
+          Native.SetExStyleEx(h, (ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000);
+          if ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) != 0) { n++; continue; }  // 성공 — 감시 대상 유지
           _recs.Remove(h);                                            // 수정 거부 — 추적하지 않음
         }
       }
@@ -546,7 +546,7 @@ namespace TrayDock {
       for (int i = 0; i < wins.Count; i++) {
         var h = wins[i].Hwnd;
         if (!Native.IsWindowVisible(h)) continue;
-        if ((Native.GetExStyle(h) & 0x80) == 0) continue;
+        if ((Native.GetExStyle(h) & Native.WS_EX_TOOLWINDOW) == 0) continue;
         if (targets.Contains(h)) continue;
         targets.Add(h); exes.Add(-1); fulls.Add(false);
       }
@@ -557,8 +557,8 @@ namespace TrayDock {
         int ex = Native.GetExStyle(h);
         // Example: a saved Ex of 0x00040100 is written back exactly; with -1 and a current ex of
         // 0x00000180, the result is 0x100.
-        if ((ex & 0x80) != 0) {
-          int wantEx = exes[i] >= 0 ? exes[i] : (ex & ~0x80);
+        if ((ex & Native.WS_EX_TOOLWINDOW) != 0) {
+          int wantEx = exes[i] >= 0 ? exes[i] : (ex & ~Native.WS_EX_TOOLWINDOW);
           Native.SetExStyle(h, wantEx);
           n++;
         }
@@ -685,7 +685,7 @@ namespace TrayDock {
       int ex = Native.GetExStyle(best);
       // Sets the tool-window bit and clears 0x00040000 without adding a record, so the window is
       // not tracked and Enforce does not maintain the change.
-      if ((ex & 0x80) == 0) Native.SetExStyle(best, (ex | 0x80) & ~0x00040000);
+      if ((ex & Native.WS_EX_TOOLWINDOW) == 0) Native.SetExStyle(best, (ex | Native.WS_EX_TOOLWINDOW) & ~0x00040000);
     }
     public static int RestoreHandles(List<IntPtr> handles) {
       // Tracked handles go through Restore. Untracked invisible ones are shown, and untracked ones
@@ -700,7 +700,7 @@ namespace TrayDock {
         bool vis = Native.IsWindowVisible(h);
         if (!vis) { Native.ShowWindow(h, Constants.SW_SHOWNOACTIVATE); Native.SetWindowPos(h, IntPtr.Zero, 0, 0, 0, 0, Constants.SWP_NOMOVE | Constants.SWP_NOSIZE | Constants.SWP_NOZORDER | Constants.SWP_NOACTIVATE | Constants.SWP_SHOWWINDOW); n++; }
         int ex = Native.GetExStyle(h);
-        if ((ex & 0x80) != 0) Native.SetExStyle(h, ex & ~0x80);
+        if ((ex & Native.WS_EX_TOOLWINDOW) != 0) Native.SetExStyle(h, ex & ~Native.WS_EX_TOOLWINDOW);
       }
       if (n > 0) SaveState();
       return n;
