@@ -189,7 +189,7 @@ namespace TrayDock
                     }
                 }
             }
-            // 首次启动：从方案 A（Downloads 等游离目录）复制到安装目录 + 建桌面快捷方式 + 重启
+            // 首次启动：从 Downloads 等游离目录复制到安装目录 + 建桌面快捷方式 + 重启
             // --installed= 跳过复制（即已经安装后的重启）
             if (!HasPrefix(args, "--installed=") && TryRelocateSelf(args, setupDir))
                 return;
@@ -381,7 +381,7 @@ namespace TrayDock
             catch { return ""; }
         }
 
-        /// <summary>是否要跑欢迎/重定位：方案 A（任意目录）+ 未安装重启 + 不在安装目录 + 未设便携 + 无安装 marker</summary>
+        /// <summary>是否要跑欢迎/重定位：任意目录 + 未安装重启 + 不在安装目录 + 未设便携 + 无安装 marker</summary>
         private static bool NeedsSetup(string[] args)
         {
             // Any exception gives false, so when in doubt the welcome dialog is skipped rather
